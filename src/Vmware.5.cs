@@ -319,7 +319,48 @@ namespace VmwareBackup
 
         public void connect(string ipaddress, string username, string password, string port, ref string success, ref string error, ref string version)
         {
-         
+            try
+            {
+                writetrace("Entered connect");
+
+                System.Net.ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback(AcceptAllCertifications);
+
+                System.Net.ServicePointManager.DefaultConnectionLimit = 99;
+                System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls |
+                                                                  SecurityProtocolType.Tls11 |
+                                                                  SecurityProtocolType.Tls12;
+
+                Vim25Api.VimService _service = new Vim25Api.VimService();
+                Vim25Api.ManagedObjectReference _svcRef = new Vim25Api.ManagedObjectReference();
+
+                _svcRef.type = "ServiceInstance";
+                _svcRef.Value = "ServiceInstance";
+
+                _service.Timeout = 60000000;
+                _service.Url = "https://" + ipaddress.Trim() + ":" + port.Trim() + "/sdk";
+                _service.CookieContainer = new CookieContainer();
+
+                Vim25Api.ServiceContent _sic = _service.RetrieveServiceContent(_svcRef);
+                version = _sic.about.version;
+
+                _service.Login(_sic.sessionManager, username, password, null);
+                success = "success";
+
+                try
+                {
+                    _service.Logout(_sic.sessionManager);
+                }
+                catch (System.Exception ex)
+                {
+                    Vmware.writetrace("Error in Logout" + ex.ToString());
+                }
+            }
+            catch (System.Exception ex)
+            {
+                error = ex.Message;
+                Vmware.writetrace("Error connect" + ex.ToString());
+                return;
+            }
         }
        
         public void getvmfromdatacentre(string dcname, string dcip, ref Vim25Api.VimService service, ref Vim25Api.ServiceContent _sic, Vim25Api.ObjectContent[] ocary, ref List<string> vmamachines)
