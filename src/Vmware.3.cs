@@ -605,7 +605,7 @@ namespace VmwareBackup
 						else
 						{
 							string new_vmname1=vmname + "_" + System.DateTime.Now.Ticks.ToString();
-							create_vmspecific(ipaddress,username,password,port,vmname + "_" + System.DateTime.Now.Ticks.ToString(),availabledatastore,vmdk,ref error_create,vmdkbytes,
+							create_vmspecific(ipaddress,username,password,port,new_vmname1,availabledatastore,vmdk,ref error_create,vmdkbytes,
 							                  guestid,memeory_inmb,scscicontroller,numcpu,network_adapter,network_adapter1,firmware,videonumdisplay,
 							                  videoramsize,videographicsmemory,bvideoramsizespecified,bvideo3dsupport,svideo3drender,bvideo3graphicsmemory);
 							new_vmname=new_vmname1;
