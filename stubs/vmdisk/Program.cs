@@ -16,7 +16,8 @@ static class Program
 {
     static int Main(string[] args)
     {
-        string here = AppDomain.CurrentDomain.BaseDirectory;
+        // src/ starts it by a path with backslashes, which Mono does not split into folders.
+        string here = Path.GetDirectoryName(System.Reflection.Assembly.GetEntryAssembly().Location.Replace('\\', '/'));
         var flags = new Dictionary<string, string>();
         var rest = new List<string>();
         for (int i = 0; i < args.Length; i++)

@@ -54,7 +54,7 @@ static class Servers
 {(snapshots == "" ? Disk(host, 2000, $"[{ds}] {name}/{name}.vmdk") : Disk(host, 2000, $"[{ds}] {name}/{name}-000002.vmdk", $"[{ds}] {name}/{name}.vmdk"))}
 {(twoDisks ? Disk(host, 2001, $"[{ds}] {name}/{name}_1.vmdk", bytes: 100 * 1024) : "")}
 <device xsi:type=""VirtualE1000""><key>4000</key><deviceInfo><label>Network adapter 1</label><summary>VM Network</summary></deviceInfo></device>
-<device xsi:type=""VirtualMachineVideoCard""><key>500</key><deviceInfo><label>Video card </label><summary>Video card</summary></deviceInfo><videoRamSizeInKB>8192</videoRamSizeInKB><numDisplays>1</numDisplays></device>
+<device xsi:type=""VirtualMachineVideoCard""><key>500</key><deviceInfo><label>Video card </label><summary>Video card</summary></deviceInfo><videoRamSizeInKB>8192</videoRamSizeInKB><numDisplays>1</numDisplays><use3dRenderer>automatic</use3dRenderer></device>
 </hardware></config>{snapshots}</vm>";
 
     public static void Write(string host, string product, string version, string datacenters)
