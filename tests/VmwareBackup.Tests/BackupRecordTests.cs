@@ -86,11 +86,29 @@ public class BackupRecordTests
     }
 
     [Fact]
-    public void Writetrace_appends_to_the_trace_beside_the_assembly()
+    public void Writetrace_and_writeconfig_write_into_the_disk_tools_folder_of_the_server_version()
     {
         Vmware.sTraceinfo = "";
         string marker = Guid.NewGuid().ToString();
         Vmware.writetrace(marker);
+        new Vmware().writeconfig();
         Assert.Contains(" :: " + marker, File.ReadAllText(Path.Combine(AssemblyFolder, "bin", "vmwarebkptrace.txt")));
+        Assert.Equal(new[] { "vixDiskLib.transport.LogLevel=6", "vixDiskLib.VerifySSLCertificates=0" }, File.ReadAllLines(Path.Combine(AssemblyFolder, "bin", "config")));
+
+        Vmware.sTraceinfo = "6.7";
+        Vmware.writetrace(marker);
+        new Vmware().writeconfig();
+        Vmware.sTraceinfo = "";
+        Assert.Contains(" :: " + marker, File.ReadAllText(Path.Combine(AssemblyFolder, "bin 6.5", "vmwarebkptrace6.5.txt")));
+        Assert.Equal(new[] { "vixDiskLib.transport.LogLevel=6" }, File.ReadAllLines(Path.Combine(AssemblyFolder, "bin 6.5", "config")));
+    }
+
+    [Fact]
+    public void GetThumbprint_writes_the_script_for_the_server_and_runs_it()
+    {
+        Assert.Equal("", new Vmware().getThumbprint("esx'1"));
+        string script = File.ReadAllText(Path.Combine(System.Windows.Forms.Application.StartupPath, "Thumbprint.ps1"));
+        Assert.Contains("$vcurl ='https://esx''1'", script);
+        Assert.Contains("Get-SSLThumbprint $vcurl", script);
     }
 }

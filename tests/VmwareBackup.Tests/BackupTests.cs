@@ -112,15 +112,13 @@ public class BackupTests
     public void Restorevm_copies_the_backup_into_the_disk_of_a_new_vm()
     {
         string host = Servers.Esxi("esx-restore");
-        string datastore = "", newName = "", poweron = "", error = "";
-        Hashtable newvmdk = new Hashtable(), arguments = new Hashtable { { "vmdkbytes", 1L << 20 } };
-        new Vmware().create_vm(host, "root", "secret", "443", "restored", new[] { "[ds1] vm1/vm1.vmdk\u0006200" }, ref datastore, ref newvmdk, ref newName, ref poweron, ref error, ref arguments);
+        string newDisk = (string)CreateVmTests.CreateVm(host, "restored", "[ds1] vm1/vm1.vmdk\u0006200").newvmdk["[ds1] vm1/vm1.vmdk"];
         string backup = Servers.Temp() + "vm1.vmdk";
         var data = new byte[200 * 1024];
         new Random(7).NextBytes(data);
         File.WriteAllBytes(backup, data);
 
-        new Vmware().Restorevm(host, "root", "secret", "443", (string)newvmdk["[ds1] vm1/vm1.vmdk"], backup, "[ds1] restored/restored.vmx");
+        new Vmware().Restorevm(host, "root", "secret", "443", newDisk, backup, "[ds1] restored/restored.vmx");
         Assert.Equal(data, File.ReadAllBytes(Servers.File(host, "[ds1] restored/vm1.vmdk")));
     }
 }
