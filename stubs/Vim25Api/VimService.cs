@@ -94,9 +94,7 @@ namespace Vim25Api
                         return null;
                     if (mor.Value.StartsWith("group-v"))
                         return Array(VmMors(dc.hosts.SelectMany(h => h.vms)));
-                    if (mor.Value.StartsWith("group-h"))
-                        return Array(dc.hosts.Select((h, j) => Mor("ComputeResource", "domain-s" + ix[0] + "-" + (j + 1))));
-                    return Array(dc.hosts.SelectMany(h => h.networks).Select(n => Mor("Network", "network-" + n.name)));
+                    return mor.Value.StartsWith("group-h") ? Array(dc.hosts.Select((h, j) => Mor("ComputeResource", "domain-s" + ix[0] + "-" + (j + 1)))) : null;
                 case "Datacenter.name": return dc?.name;
                 case "Datacenter.vmFolder": return Mor("Folder", "group-v" + ix[0]);
                 case "Datacenter.hostFolder": return Mor("Folder", "group-h" + ix[0]);
@@ -110,12 +108,9 @@ namespace Vim25Api
                 case "HostSystem.vm":
                 case "ResourcePool.vm":
                     return host == null ? null : Array(VmMors(host.vms));
-                case "ResourcePool.name": return "Resources";
-                case "Datastore.name":
                 case "Datastore.summary":
                     var ds = s.d.datacenters.SelectMany(x => x.hosts).SelectMany(h => h.datastores).FirstOrDefault(x => "datastore-" + x.name == mor.Value);
-                    return ds == null ? null : path == "name" ? (object)ds.name : s.Summary(ds);
-                case "Network.name": return mor.Value.Substring("network-".Length);
+                    return ds == null ? null : s.Summary(ds);
                 case "Task.info":
                 case "Task.info.state":
                 case "Task.info.error":
