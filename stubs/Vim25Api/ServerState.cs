@@ -156,9 +156,10 @@ namespace Vim25Api
         public DiskChangeExtent[] Changes(string fileName, string oldId, string newId, long start)
         {
             string oldMap = MapFile(oldId ?? ""), newMap = MapFile(newId ?? "");
-            if (!File.Exists(oldMap) || !File.Exists(newMap) || File.ReadLines(oldMap).First() != fileName)
+            string[] before = File.Exists(oldMap) ? File.ReadAllLines(oldMap) : new string[0];
+            if (!File.Exists(newMap) || before.FirstOrDefault() != fileName)
                 throw Fault("A specified parameter was not correct: changeId");
-            string[] before = File.ReadAllLines(oldMap), after = File.ReadAllLines(newMap);
+            string[] after = File.ReadAllLines(newMap);
             var extents = new List<DiskChangeExtent>();
             for (int i = 1; i < after.Length; i++)
             {
