@@ -51,7 +51,8 @@ namespace VmwareBackup
 				try{
 					_service.Login(_sic.sessionManager, username, password, null);
 				}catch(Exception ex){
-					ex.ToString();
+					error_create="Unable to create VM" + ex.Message;
+					return;
 				}
 				ManagedObjectReference rootFolder = _sic.rootFolder;
 
@@ -195,13 +196,13 @@ namespace VmwareBackup
 							ManagedObjectReference taskMoRef1 = _service.CreateVM_Task(vmmorFolder,vmSpec, poolReference,hostReference);
 							string result1="";
 							string olddiskpath1 = WaitForTask(ref _service, ref _sic, taskMoRef1,ref result1);
-							if (olddiskpath.Equals("sucess"))
+							if (olddiskpath1.Equals("sucess"))
 							{
 								writetrace("Vm successfully created for second time with otherguest");
+								error_create="";
 							}
 							else{
 								error_create="Unable to create VM" + result1 ;
-								error_create="";
 							}
 
 						}
@@ -216,6 +217,7 @@ namespace VmwareBackup
 				}
 
 			}catch(Exception ex){
+				error_create="Unable to create VM" + ex.Message;
 				writetrace("Error create_vmspecific" + ex.ToString());
 			}
 
@@ -363,6 +365,11 @@ namespace VmwareBackup
 							writetrace("Datastore space is lessthan vmdkbytes");
 						}
 					}
+				}
+				try{
+					_service.Logout(_sic.sessionManager);
+				}catch(Exception ex){
+					writetrace("Error in Logout" + ex.ToString());
 				}
 			}catch(Exception ex){
 				writetrace("Error in get_Datastorename" + ex.ToString());
@@ -669,6 +676,11 @@ namespace VmwareBackup
 						writetrace(" Error CLONE_MOREF_all inside" + ex.ToString());
 					}
 				}
+				try{
+					_service.Logout(_sic.sessionManager);
+				}catch(Exception ex){
+					writetrace("Error in Logout" + ex.ToString());
+				}
 
 			}catch(Exception ex){
 				writetrace(" Error CLONE_MOREF_all" + ex.ToString());
@@ -777,6 +789,7 @@ namespace VmwareBackup
 				}catch(Exception ex){
 					writetrace("errorline1 in get_thumbprint ::" + ex.ToString());
 				}
+				runspace.Close();
 			}catch(Exception ex){
 				writetrace("errorline2 in get_thumbprint ::" + ex.ToString());
 			}

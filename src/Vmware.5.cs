@@ -230,6 +230,7 @@ namespace VmwareBackup
             }
             catch (System.Exception ex)
             {
+                error = ex.Message;
                 Vmware.writetrace("Error GetVMwaremachines_forvmcreation" + ex.ToString());
             }
 
@@ -312,6 +313,7 @@ namespace VmwareBackup
             }
             catch (System.Exception ex)
             {
+                error = ex.Message;
                 Vmware.writetrace("Error GetVMwaremachines" + ex.ToString());
             }
 
@@ -448,7 +450,7 @@ namespace VmwareBackup
                                     string backingInfoName = ((Vim25Api.VirtualDeviceFileBackingInfo)backingInfo).fileName;
                                     if (backingInfoName.ToLower().EndsWith(".vmdk"))
                                     {
-                                        var changeId = ((Vim25Api.VirtualDiskFlatVer2BackingInfo)backingInfo).changeId;
+                                        var changeId = (backingInfo as Vim25Api.VirtualDiskFlatVer2BackingInfo)?.changeId;
                                         string summary = devices[k].deviceInfo.summary;
                                         vmdkpath = vmdkpath + "\u0006" + summary;
                                         string backdatastore = "";
@@ -686,6 +688,15 @@ namespace VmwareBackup
                     {
                         writetrace("Error GetVMdatastore loop" + ex.ToString());
                     }
+                }
+
+                try
+                {
+                    _service.Logout(_sic.sessionManager);
+                }
+                catch (System.Exception ex)
+                {
+                    Vmware.writetrace("Error in Logout" + ex.ToString());
                 }
 
             }

@@ -182,13 +182,16 @@ namespace VmwareBackup
                 startInfo.Verb = "runas";
                 startInfo.RedirectStandardOutput = true;
                 Process process = Process.Start(startInfo);
+                process.StandardOutput.ReadToEnd();
                 do
                 {
                     Thread.Sleep(100);     
                 } while (!process.HasExited);
+                process.Close();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                writetrace("Error in Restorevm" + ex.ToString());
             }
         }
         private static string QuoteArgument(string value)
@@ -458,7 +461,7 @@ namespace VmwareBackup
                             {
                                 return true;
                             }
-                            return true;
+                            return false;
                         
                     }
                     else
@@ -522,7 +525,7 @@ namespace VmwareBackup
                         {
                             writetrace("Second time snapshot Error " +ex.ToString());
                         }
-                        return true;
+                        return false;
                     }
                     else
                     {
@@ -566,6 +569,7 @@ namespace VmwareBackup
                     catch(Exception ex)
                     {
                         error = ex.ToString();
+                        return;
                     }
                     
                     try
@@ -576,6 +580,7 @@ namespace VmwareBackup
                     {
                         ex.ToString();
                         error = ex.ToString();
+                        return;
                     }
                     writetrace("Connected");
                     bool allvm = false;
@@ -605,7 +610,8 @@ namespace VmwareBackup
                                         allvm = true;
                                     if (pathvm == vmxpath)
                                     {
-                                        listSnapshot_delete(ref service, ref _sic, o, snapshotname);
+                                        if (!listSnapshot_delete(ref service, ref _sic, o, snapshotname))
+                                            error = "Unable to delete the snapshot " + snapshotname;
                                     }
                                 }
                                 catch (Exception ex)

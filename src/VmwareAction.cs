@@ -223,6 +223,7 @@ namespace VmwareBackup
                         pSpec.type = type;
                         // all is requested only when the row listed no paths.
                         pSpec.all = pset.Count == 0;
+                        pSpec.allSpecified = true;
                         pSpec.pathSet = new string[pset.Count];
                         int pi = 0;
                         foreach (string pathString in pset.Keys)
@@ -272,12 +273,14 @@ namespace VmwareBackup
                     string _token = results.token;
                     ret.AddRange(results.objects.AsEnumerable());
                     // A non-empty token means more pages remain. Each page is fetched with
-                    // ContinueRetrievePropertiesEx until the token comes back null or empty.
+                    // ContinueRetrievePropertiesEx until the token comes back null or empty, or a
+                    // page fails or comes back null.
                     while (_token != null && !String.Empty.Equals(_token))
                     {
                         try
                         {
                             results = _service.ContinueRetrievePropertiesEx(propertyCollector, _token);
+                            _token = null;
                             if (results != null)
                             {
                                 _token = results.token;
@@ -287,6 +290,7 @@ namespace VmwareBackup
                         catch (Exception ex)
                         {
                             writetrace("Error in retrievePropertiesEx loop" + ex.ToString());
+                            break;
                         }
                     }
                 }

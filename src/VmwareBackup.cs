@@ -75,7 +75,9 @@ namespace VmwareBackup
                 }
                 catch (Exception e1)
                 {
-                    e1.ToString();
+                    error = e1.Message;
+                    writetrace("Error in Login" + e1.ToString());
+                    return;
                 }
 
                 writetrace("Connected");
@@ -462,7 +464,7 @@ namespace VmwareBackup
                                                 String fn = ((VirtualDeviceFileBackingInfo)backing).fileName;
                                                 if (fn.ToLower().EndsWith(".vmdk"))
                                                 {
-                                                    VirtualDiskFlatVer2BackingInfo fileBacking = (VirtualDiskFlatVer2BackingInfo)backing;
+                                                    VirtualDiskFlatVer2BackingInfo fileBacking = backing as VirtualDiskFlatVer2BackingInfo;
 
                                                     object[] props = getProperties(ref _sic, ref _service, vm, new string[] { "datastore" });
                                                     string dsname1 = "";
@@ -473,12 +475,13 @@ namespace VmwareBackup
                                                            "summary"
                                                          });
                                                         DatastoreSummary summary = results[0].propSet[0].val as DatastoreSummary;
-                                                        dsname1 = summary.name;
+                                                        if (fn.StartsWith("[" + summary.name + "]"))
+                                                            dsname1 = summary.name;
                                                     }
                                                     string dsname = dsname1;
 
 
-                                                    changeId = fileBacking.changeId;
+                                                    changeId = fileBacking == null ? null : fileBacking.changeId;
                                                     writetrace("change id " + changeId);
 
                                                     if (fileBacking != null)
@@ -628,7 +631,7 @@ namespace VmwareBackup
                                                     {
                                                         string vms = "";
 
-                                                        vms = " -vm \"" + vmxpath + "?dcPath=" + vmcentername + "&dsname" + dsname + "\"";
+                                                        vms = " -vm \"" + vmxpath + "?dcPath=" + vmcentername + "&dsname=" + dsname + "\"";
 
                                                         cmd_full1 = "-info -host \"" + ipaddress + "\" -user \"" + username + "\" -password \"******\"" + vms + " -backup \"" + full_backupvmdkpath + "\" \"" + vmdkpath + "\"";
 
@@ -738,6 +741,8 @@ namespace VmwareBackup
                                                     Thread.Sleep(10);
                                                 }
                                                 while (!proc_.HasExited);
+                                                proc_.Close();
+                                                File.Delete(startInfo_.FileName.Substring(0, startInfo_.FileName.LastIndexOf('\\')) + @"\psd.txt");
 
                                                 string guestfullname = "";
                                                 string guestid = "";
@@ -897,7 +902,7 @@ namespace VmwareBackup
                                                 bool queryerror = false;
                                                 if (splitdone)
                                                 {
-                                                    if (changeparts.Length != 0)
+                                                    if (changeparts.Length > 1)
                                                     {
                                                         int querydevicekey = Convert.ToInt32(changeparts[1].ToString());
                                                         try
@@ -983,7 +988,7 @@ namespace VmwareBackup
                                                                 if (vmcentername != null)
                                                                 {
                                                                     string vms = "";
-                                                                    vms = " -vm \"" + vmxpath + "??dcPath=" + vmcentername + "&dsname" + dsname + "\"";
+                                                                    vms = " -vm \"" + vmxpath + "?dcPath=" + vmcentername + "&dsname=" + dsname + "\"";
                                                                     cmd_full1 = "-info -host \"" + ipaddress + "\" -user \"" + username + "\" -password \"******\"" + vms + " -backup \"" + full_backupvmdkpath + "\" -incremental \"" + changefile + "\" \"" + vmdkpath + "\"";
 
                                                                     writetrace("command line arguments " + vms);
@@ -1090,6 +1095,8 @@ namespace VmwareBackup
                                                                 }
                                                             }
                                                             while (!inc_proc.HasExited);
+                                                            inc_proc.Close();
+                                                            File.Delete(startInfo.FileName.Substring(0, startInfo.FileName.LastIndexOf('\\')) + @"\psd.txt");
 
                                                             if (operationstop == true)
                                                             {
@@ -1135,6 +1142,7 @@ namespace VmwareBackup
                                                                 }
                                                                 else
                                                                 {
+                                                                    Incremental_success = false;
                                                                     writetrace("Incremental changes for 6.5 failed setting Querydisk_Error");
                                                                     WritePrivateProfileString(vmname, "BackupStatus", "failure", (thebackupfolder + "backup.ini"));
                                                                     WritePrivateProfileString(vmname, "Querydisk_Error", "1", (thebackupfolder + "backup.ini"));
@@ -1156,6 +1164,7 @@ namespace VmwareBackup
                                                             {
                                                                 error = "Incremental changes for 6.5/6.7/7.0/8.0 failure";
                                                                 error = "Unable to perform Incremental Backup for vm , Please check the configuration and network connectivity";
+                                                                Incremental_success = false;
                                                                 writetrace("Incremental changes for 6.5 failure");
                                                                 WritePrivateProfileString(vmname, "BackupStatus", "failure", (thebackupfolder + "backup.ini"));
                                                             }

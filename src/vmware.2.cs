@@ -311,9 +311,10 @@ namespace VmwareBackup
                 diskFileBacking.diskMode = "persistent";
                 diskFileBacking.thinProvisioned = true;
 
-                // number is used as both the device key and the unit number, so each disk on one
-                // controller needs a distinct number.
-                virtualDisk.key = number;
+                // number is the unit number; the device key is 2000 + number, clear of the keys
+                // of the other devices in the spec, so each disk on one controller needs a distinct
+                // number.
+                virtualDisk.key = 2000 + number;
                 virtualDisk.controllerKey = diskCtlrKey;
                 virtualDisk.unitNumber = number;
                 virtualDisk.backing = diskFileBacking;
@@ -366,7 +367,8 @@ namespace VmwareBackup
         /// <summary>
         /// This builds the spec for a new VM on hostMor. It picks a datastore and a network from
         /// the host's ConfigTarget, then adds the SCSI controller, one disk per vmdk entry, a
-        /// floppy, a NIC, USB, video, and, depending on version and IDE presence, audio and CD-ROM.
+        /// floppy, one or two NICs, USB, video, and, depending on version and IDE presence, audio
+        /// and CD-ROM. An error reaches the caller.
         /// </summary>
         public VirtualMachineConfigSpec createVmConfigSpec(ref VimService service, ref ServiceContent sic, String vmName, String datastoreName, long diskSizeMB, ManagedObjectReference computeResMor, ManagedObjectReference hostMor, string[] vmdk, string scscicontroller = "", int numcpu = 1, string adapterType = "virtuale1000", string network_adapter1 = "", string firmware = "", int videonumdisplay = 0, long videoramsize = 0, long videographicsmemory = 0, bool bvideoramsizespecified = false, bool bvideo3dsupport = false, string svideo3drender = "", bool bvideo3graphicsmemory = false)
         {
@@ -392,8 +394,8 @@ namespace VmwareBackup
                 }
                 String networkName = null;
                 // The first accessible network is used. If none is accessible, networkName stays
-                // null, and the first NIC, USB, audio and video specs below are left without an
-                // operation or a device.
+                // null, and the NIC, USB, audio and video specs below are left without an
+                // operation or a device, and are not sent.
                 if (configTarget.network != null)
                 {
                     for (int ni = 0; ni < configTarget.network.Length; ni++)
@@ -686,10 +688,10 @@ namespace VmwareBackup
 
                 // Add network_adapter 2 spec
                 VirtualDeviceConfigSpec network_adapter2Spec = new VirtualDeviceConfigSpec();
-                // A second card is built only when network_adapter1 is longer than one character.
-                // Its value picks the card type the same way as adapterType, and it uses the same
-                // network as the first card. A null value throws.
-                if (network_adapter1.Length > 1)
+                // A second card is built only when network_adapter1 is longer than one character
+                // and a network was found. Its value picks the card type the same way as
+                // adapterType, and it uses the same network as the first card. A null value throws.
+                if (network_adapter1.Length > 1 && networkName != null)
                 {
                     writetrace("Adding network_adapter 2 card for vm " + vmName);
                     network_adapter2Spec.operation = VirtualDeviceConfigSpecOperation.add;
@@ -731,7 +733,7 @@ namespace VmwareBackup
                     connectInfo.startConnected = true;
                     nic2.addressType = "generated";
                     nic2.backing = nicBacking;
-                    nic2.key = 4;
+                    nic2.key = 5;
                     nic2.connectable = connectInfo;
                     network_adapter2Spec.device = nic2;
                 }
@@ -752,7 +754,7 @@ namespace VmwareBackup
                     connectInfo.startConnected = true;
                     connectInfo.startConnected = true;
                     ehci.connectable = connectInfo;
-                    ehci.key = 4;
+                    ehci.key = 6;
                     ehci.device = new int[1];
 
                     ehcispec.device = ehci;
@@ -814,7 +816,7 @@ namespace VmwareBackup
                     // independent of the value set above.
                     videoCard.graphicsMemorySizeInKBSpecified = bvideo3graphicsmemory;
                     videoCard.enable3DSupport = bvideo3dsupport;
-                    videoCard.enable3DSupportSpecified = false;
+                    videoCard.enable3DSupportSpecified = true;
                     videoCard.use3dRenderer = svideo3drender;
                     videoSpec.device = videoCard;
                 }
@@ -824,6 +826,7 @@ namespace VmwareBackup
                 datadisklist.Add(scsiControllerSpec);
                 datadisklist.Add(floppySpec);
                 datadisklist.Add(network_adapter1Spec);
+                datadisklist.Add(network_adapter2Spec);
                 datadisklist.Add(ehcispec);
                 datadisklist.Add(videoSpec);
 
@@ -845,14 +848,13 @@ namespace VmwareBackup
 
                 }
 
-                vmConfigSpec.deviceChange = datadisklist.ToArray();
+                vmConfigSpec.deviceChange = datadisklist.Where(spec => spec.device != null).ToArray();
             }
             catch (Exception e)
             {
                 writetrace("Error in CreateVmconfigSpec " + e.ToString());
+                throw;
             }
-            // The spec is returned even after an error. In that case deviceChange may be unset and
-            // only files may be filled.
             return vmConfigSpec;
         }
 

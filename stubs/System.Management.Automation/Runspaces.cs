@@ -26,6 +26,7 @@ namespace System.Management.Automation.Runspaces
     public class Runspace
     {
         public void Open() { }
+        public void Close() { }
         public Pipeline CreatePipeline() { return new Pipeline(); }
     }
 

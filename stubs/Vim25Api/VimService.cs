@@ -301,7 +301,10 @@ namespace Vim25Api
             var s = Server();
             int[] ix = Index(host ?? pool);
             var h = s.d.datacenters[ix[0] - 1].hosts[ix[1] - 1];
-            var devices = (config.deviceChange ?? new VirtualDeviceConfigSpec[0]).Where(c => c.device != null && c.operation == VirtualDeviceConfigSpecOperation.add).ToList();
+            var changes = config.deviceChange ?? new VirtualDeviceConfigSpec[0];
+            if (changes.Any(c => c.device == null || !c.operationSpecified))
+                return Task(null, null, "A specified parameter was not correct: deviceChange");
+            var devices = changes.Where(c => c.device != null && c.operation == VirtualDeviceConfigSpecOperation.add).ToList();
             string volume = Regex.Match(config.files?.vmPathName ?? "", @"^\[[^\]]+\]").Value;
             var vm = new VmDescription
             {

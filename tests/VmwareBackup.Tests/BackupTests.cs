@@ -45,6 +45,7 @@ public class BackupTests
         Assert.Contains("<changeTrackingEnabled>true</changeTrackingEnabled>", vm);
         Assert.DoesNotContain("<snapshot ", vm);
         Assert.Equal(("\u0006" + host, "vm1"), (Ini(folder + "viminfo.ini", "vmbackup", "ipaddr"), Ini(folder + "viminfo.ini", host, "backupvm")));
+        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(typeof(Vmware).Assembly.Location), "bin 6.5", "psd.txt")));
     }
 
     [Fact]
@@ -71,13 +72,28 @@ public class BackupTests
     }
 
     [Fact]
+    public void Incremental_backup_reads_a_record_that_holds_only_the_change_id()
+    {
+        string host = Servers.Esxi("esx-inc-old"), disk = Servers.File(host, "[ds1] vm1/vm1.vmdk");
+        string folder = Backup(host, "vm1", "ds1"), set = folder + host + " vm1/";
+        File.WriteAllText(set + "backup.ini", File.ReadAllText(set + "backup.ini").Replace("\u00062000", ""));
+        File.WriteAllBytes(disk, new byte[200 * 1024]);
+
+        string error = "";
+        new Vmware().Vm_backup(host, "root", "secret", "443", "vm1", "[ds1] vm1/vm1.vmx", "", folder, "", ref error);
+        Assert.Equal(("", "2"), (error, Ini(set + "backup.ini", "vm1", "Backupcount")));
+        Assert.Equal(File.ReadAllBytes(disk), File.ReadAllBytes(set + "vm1.vmdk"));
+        Assert.DoesNotContain("<snapshot ", VmXml(host, "vm1"));
+    }
+
+    [Fact]
     public void Full_backup_from_an_esxi_60_host_runs_the_older_disk_tool()
     {
         string host = Servers.Esxi("esx-bk60", "6.0.0");
         string set = Backup(host, "vm1", "ds1") + host + " vm1/";
         Assert.Equal(File.ReadAllBytes(Servers.File(host, "[ds1] vm1/vm1.vmdk")), File.ReadAllBytes(set + "vm1.vmdk"));
         Assert.Equal("success", Ini(set + "backup.ini", "vm1", "BackupStatus"));
-        Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(typeof(Vmware).Assembly.Location), "bin", "psd.txt")));
+        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(typeof(Vmware).Assembly.Location), "bin", "psd.txt")));
     }
 
     [Fact]
@@ -102,6 +118,10 @@ public class BackupTests
         error = "";
         new Vmware().Vm_backup(host, "root", "secret", "443", "vm9", "[ds1] vm9/vm9.vmx", "", folder, "", ref error);
         Assert.Equal("vmware machine not found", error);
+
+        error = "";
+        new Vmware().Vm_backup(host, "root", "wrong", "443", "vm1", "[ds1] vm1/vm1.vmx", "", folder, "", ref error);
+        Assert.Equal("Cannot complete login due to an incorrect user name or password.", error);
 
         error = "";
         new Vmware().Vm_backup("no-such-host", "root", "secret", "443", "vm1", "[ds1] vm1/vm1.vmx", "", folder, "", ref error);

@@ -1,17 +1,18 @@
 using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using VmwareBackup;
 using Xunit;
 
 public class CreateVmTests
 {
     /// <summary>Calls create_vm as the agent does; gives datastore, new_vmname, poweron, error_create and newvmdk.</summary>
-    public static (string datastore, string newName, string poweron, string error, Hashtable newvmdk) CreateVm(string host, string name, string vmdk, long vmdkbytes = 1L << 20)
+    public static (string datastore, string newName, string poweron, string error, Hashtable newvmdk) CreateVm(string host, string name, string vmdk, long vmdkbytes = 1L << 20, string vmdk2 = null, string adapter2 = "")
     {
         string datastore = "", newName = "", poweron = "", error = "";
-        Hashtable newvmdk = new Hashtable(), arguments = new Hashtable { { "vmdkbytes", vmdkbytes }, { "guestid", "otherGuest64" }, { "memeory_inmb", 512 } };
-        new Vmware().create_vm(host, "root", "secret", "443", name, new[] { vmdk }, ref datastore, ref newvmdk, ref newName, ref poweron, ref error, ref arguments);
+        Hashtable newvmdk = new Hashtable(), arguments = new Hashtable { { "vmdkbytes", vmdkbytes }, { "guestid", "otherGuest64" }, { "memeory_inmb", 512 }, { "network_adapter1", adapter2 } };
+        new Vmware().create_vm(host, "root", "secret", "443", name, vmdk2 == null ? new[] { vmdk } : new[] { vmdk, vmdk2 }, ref datastore, ref newvmdk, ref newName, ref poweron, ref error, ref arguments);
         return (datastore, newName, poweron, error, newvmdk);
     }
 
@@ -34,6 +35,41 @@ public class CreateVmTests
         Assert.Equal(200 * 1024, new FileInfo(Servers.File(host, "[ds1] restored/vm1.vmdk")).Length);
         Assert.Contains(@"<vm id=""vm-3"" name=""restored"" power=""poweredOff"">", Servers.ServerXml(host));
         Assert.Contains("<vmPathName>[ds1] restored/restored.vmx</vmPathName>", Servers.ServerXml(host));
+    }
+
+    [Fact]
+    public void Create_vm_gives_each_device_its_own_key_and_the_second_network_card()
+    {
+        string host = Servers.Esxi("esx-create-devices");
+        var created = CreateVm(host, "restored", "[ds1] vm1/vm1.vmdk\u0006200", vmdk2: "[ds1] vm1/vm1_1.vmdk\u0006100", adapter2: "VirtualVmxnet3");
+        Assert.Equal("", created.error);
+        string vm = Regex.Match(Servers.ServerXml(host), @"<vm [^>]*name=""restored"".*?</vm>", RegexOptions.Singleline).Value;
+        Assert.Contains(@"xsi:type=""VirtualE1000""", vm);
+        Assert.Contains(@"xsi:type=""VirtualVmxnet3""", vm);
+        var keys = Regex.Matches(vm, @"<device [^>]*>\s*<key>(-?\d+)</key>").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
+        Assert.Equal(keys.Count, keys.Distinct().Count());
+    }
+
+    [Fact]
+    public void Create_vm_on_a_host_with_no_network_leaves_the_network_devices_out()
+    {
+        string host = "esx-create-nonet";
+        Servers.Write(host, "VMware ESXi", "6.7.0", @"<datacenter name=""ha-datacenter""><host name=""esx""><datastore name=""ds1"" capacity=""104857600"" /></host></datacenter>");
+        var created = CreateVm(host, "restored", "[ds1] vm1/vm1.vmdk\u0006200", adapter2: "VirtualVmxnet3");
+        Assert.Equal(("restored", ""), (created.newName, created.error));
+        Assert.DoesNotContain("Vmxnet3", Servers.ServerXml(host));
+    }
+
+    [Fact]
+    public void Create_vm_reports_a_creation_that_fails()
+    {
+        string host = Servers.Esxi("esx-create-bad");
+        Assert.StartsWith("Unable to create VM", CreateVm(host, "restored", "[ds1] vm1/vm1.vmdk\u0006big").error);
+        Assert.DoesNotContain("restored", Servers.ServerXml(host));
+
+        string error = "";
+        new Vmware().create_vmspecific("no-such-host", "root", "secret", "443", "restored", "ds1", new[] { "[ds1] vm1/vm1.vmdk" }, ref error);
+        Assert.Equal("Unable to create VMUnable to connect to the remote server", error);
     }
 
     [Fact]
@@ -78,5 +114,8 @@ public class CreateVmTests
         new Vmware().delete_snapshot(vcenter, "root", "secret", "443", "app2", "[dsc] app2/app2.vmx", "nightly", ref error, "dc2");
         Assert.DoesNotContain(@"name=""nightly""", Servers.ServerXml(vcenter));
         Assert.Equal("", error);
+
+        new Vmware().delete_snapshot(host, "root", "secret", "443", "vm2", "[ds1] vm2/vm2.vmx", "patched", ref error);
+        Assert.Equal("Unable to delete the snapshot patched", error);
     }
 }

@@ -68,6 +68,9 @@ public class ListingTests
 
         new Vmware().GetVMwaremachines_forvmcreation(Servers.VCenter("vc-create-list"), "root", "secret", "443", ref chains, ref power, ref error, ref version);
         Assert.Equal("Please enter ESXi Username/Password", error);
+
+        new Vmware().GetVMwaremachines_forvmcreation("no-such-host", "root", "secret", "443", ref chains, ref power, ref error, ref version);
+        Assert.Equal("Unable to connect to the remote server", error);
     }
 
     [Fact]
