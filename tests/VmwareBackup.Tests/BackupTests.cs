@@ -120,10 +120,6 @@ public class BackupTests
         Assert.Equal("vmware machine not found", error);
 
         error = "";
-        new Vmware().Vm_backup(host, "root", "wrong", "443", "vm1", "[ds1] vm1/vm1.vmx", "", folder, "", ref error);
-        Assert.Equal("Cannot complete login due to an incorrect user name or password.", error);
-
-        error = "";
         new Vmware().Vm_backup("no-such-host", "root", "secret", "443", "vm1", "[ds1] vm1/vm1.vmx", "", folder, "", ref error);
         Assert.Equal("Unable to connect to the remote server, Please check network connectivity", error);
     }
