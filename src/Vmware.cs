@@ -31,21 +31,20 @@ namespace VmwareBackup
                 {
                     StringBuilder dateStatus = new StringBuilder(255);
                     GetPrivateProfileString(key, "Date", "", dateStatus, 255, inipath);
-                    string dt = dateStatus.ToString();
 
                     StringBuilder backupcount = new StringBuilder(255);
                     GetPrivateProfileString(key, "Backupcount", "", backupcount, 255, inipath);
                     m_inc = backupcount.ToString();
-                    int noi_m = 0;
+                    int backupnumber = 0;
                     if (!String.IsNullOrEmpty(m_inc))
                     {
-                        noi_m = Convert.ToInt32(m_inc);
+                        backupnumber = Convert.ToInt32(m_inc);
                     }
                     backupcount = new StringBuilder(255);
                     GetPrivateProfileString(key, "changeid", "", backupcount, 255, inipath);
                     changeid = backupcount.ToString();
 
-                    if (noi_m >= 15 || noi_m == 0)
+                    if (backupnumber >= 15 || backupnumber == 0)
                     {
                         writetrace("Full Backup option selected");
                         full_inc = "FULLBACKUP";
@@ -57,22 +56,22 @@ namespace VmwareBackup
                         full_inc = "INCBACKUP";
                     }
 
-                    StringBuilder values ;
-                    StringBuilder multidiskstatus;
-                    bool bl;
-                    StringBuilder buildstatus;
+                    StringBuilder querydiskerror ;
+                    StringBuilder enablefullbkp;
+                    bool cancelled;
+                    StringBuilder backupstatus;
                     foreach (DictionaryEntry de in diskcollection)
                     {
-                        string key1 = de.Key.ToString();
-                        string changeID = "";
+                        string diskpath = de.Key.ToString();
+                        string diskchangeid = "";
                         try
                         {
-                            changeID = de.Value.ToString();
+                            diskchangeid = de.Value.ToString();
                         }
                         catch (Exception)
                         {
                         }
-                        string filename = key1;
+                        string filename = diskpath;
                         int i = filename.LastIndexOf('/');
                         filename = filename.Substring(i + 1);
                         string full_file_path = backuppath + filename;
@@ -82,18 +81,18 @@ namespace VmwareBackup
                             full_inc = "FULLBACKUP";
                             m_inc = "1";
                         }
-                        if (changeID.Length < 3)
+                        if (diskchangeid.Length < 3)
                         {
                             writetrace("Full Backup option selected changedid doestnot exists");
                             full_inc = "FULLBACKUP";
                             m_inc = "1";
                         }
-                        string k1 = key1;
-                        k1 = k1.Replace('[', '#');
-                        k1 = k1.Replace(']', '#');
+                        string diskkey = diskpath;
+                        diskkey = diskkey.Replace('[', '#');
+                        diskkey = diskkey.Replace(']', '#');
                         if (System.IO.File.Exists(backuppath + "\\backup.ini"))
                         {
-                            GetPrivateProfileString(vmname, k1, "", dateStatus, 255, backuppath + "\\backup.ini");
+                            GetPrivateProfileString(vmname, diskkey, "", dateStatus, 255, backuppath + "\\backup.ini");
 
                             if (dateStatus.ToString().Length < 3)
                             {
@@ -103,9 +102,9 @@ namespace VmwareBackup
                             }
                         }
                     }
-                    values = new StringBuilder(255);
-                    GetPrivateProfileString(key, "Querydisk_Error", "", values, 255, inipath);
-                    string query = values.ToString();
+                    querydiskerror = new StringBuilder(255);
+                    GetPrivateProfileString(key, "Querydisk_Error", "", querydiskerror, 255, inipath);
+                    string query = querydiskerror.ToString();
                     if (query == "1")
                     {
                         full_inc = "FULLBACKUP";
@@ -113,9 +112,9 @@ namespace VmwareBackup
                         writetrace("Full Backup option selected Querydisk_Error");
 
                     }
-                    multidiskstatus = new StringBuilder(255);
-                    GetPrivateProfileString(key, "EnableFullbkp", "", multidiskstatus, 255, inipath);
-                    string  enable_fullbackup = multidiskstatus.ToString();
+                    enablefullbkp = new StringBuilder(255);
+                    GetPrivateProfileString(key, "EnableFullbkp", "", enablefullbkp, 255, inipath);
+                    string  enable_fullbackup = enablefullbkp.ToString();
                     if (enable_fullbackup.ToLower() == "true")
                     {
                         full_inc = "FULLBACKUP";
@@ -123,9 +122,9 @@ namespace VmwareBackup
                         writetrace("Full Backup option selected due to CBT toggling");
 
                     }
-                    bl = false;
-                    get_cancelstatus(vmname, inipath, ref bl);
-                    if (bl)
+                    cancelled = false;
+                    get_cancelstatus(vmname, inipath, ref cancelled);
+                    if (cancelled)
                     {
                         full_inc = "FULLBACKUP";
                         m_inc = "1";
@@ -133,11 +132,11 @@ namespace VmwareBackup
 
                     }
                     
-                    buildstatus = new StringBuilder(255);
-                    GetPrivateProfileString(key, "BackupStatus", "", buildstatus, 255, inipath);
-                    string buildstat = buildstatus.ToString();
+                    backupstatus = new StringBuilder(255);
+                    GetPrivateProfileString(key, "BackupStatus", "", backupstatus, 255, inipath);
+                    string status = backupstatus.ToString();
                     
-                    if (buildstat.ToLower() == "failure")
+                    if (status.ToLower() == "failure")
                     {
                         full_inc = "FULLBACKUP";
                         m_inc = "1";
@@ -174,8 +173,8 @@ namespace VmwareBackup
                 key.Close();
                 string thisassemblyfolder = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 string pro_exe = "vmdisk.exe";
-                string tagName = "-clone " + QuoteArgument(Backuppath) + " -host " + QuoteArgument(ipaddress) +" -user "+QuoteArgument(username)+" -password "+QuoteArgument(password) +" "+QuoteArgument(vmdkpath) ;
-                ProcessStartInfo startInfo = new ProcessStartInfo(thisassemblyfolder + "\\" + pro_exe, tagName);
+                string arguments = "-clone " + QuoteArgument(Backuppath) + " -host " + QuoteArgument(ipaddress) +" -user "+QuoteArgument(username)+" -password "+QuoteArgument(password) +" "+QuoteArgument(vmdkpath) ;
+                ProcessStartInfo startInfo = new ProcessStartInfo(thisassemblyfolder + "\\" + pro_exe, arguments);
                 startInfo.UseShellExecute = false;
                 startInfo.ErrorDialog = false;
                 startInfo.CreateNoWindow = true;
@@ -356,11 +355,8 @@ namespace VmwareBackup
                 ManagedObjectReference filterSpecRef = service.CreateFilter(_sic.propertyCollector, spec, true);
                 bool reached = false;
                 UpdateSet updates = null;
-                PropertyFilterUpdate[] filtupary = null;
                 ObjectUpdate[] objupary = null;
                 ObjectUpdate objup = null;
-                PropertyChange[] propchgary = null;
-                PropertyChange propchg = null;
 
                 while (!reached)
                 {
@@ -372,7 +368,6 @@ namespace VmwareBackup
                         {
                             objupary = filtup.objectSet;
                             objup = null;
-                            propchgary = null;
                             for (int oidx = 0; oidx < objupary.Length; oidx++)
                             {
                                 objup = objupary[oidx];
@@ -380,9 +375,8 @@ namespace VmwareBackup
                                 	objup.kind == ObjectUpdateKind.enter ||
                                 	objup.kind == ObjectUpdateKind.leave)
                                 {
-                                    foreach (PropertyChange propliup in objup.changeSet)
+                                    foreach (PropertyChange propchg in objup.changeSet)
                                     {
-                                        propchg = propliup;
                                         UpdateValues(endWaitProps, endVals, propchg);
                                         UpdateValues(filterProps, filterVals, propchg);
                                     }
@@ -578,7 +572,6 @@ namespace VmwareBackup
                     }
                     catch(Exception ex)
                     {
-                        ex.ToString();
                         error = ex.ToString();
                         return;
                     }
@@ -586,31 +579,31 @@ namespace VmwareBackup
                     bool allvm = false;
                     if (vcenterip != null)
                         allvm = true;
-                    List<ObjectContent[]> p1 = new List<ObjectContent[]>();
-                    ObjectContent[] ob = null;
+                    List<ObjectContent[]> vmlists = new List<ObjectContent[]>();
+                    ObjectContent[] vms = null;
                     if (!allvm)
                     {
-                        ob = getvirtualmachinesproperties(ref service, ref  _sic);
-                        p1.Add(ob);
+                        vms = getvirtualmachinesproperties(ref service, ref  _sic);
+                        vmlists.Add(vms);
                     }
                     else
-                        p1 = getDCmachinesproperties(ref service, ref  _sic, vcenterip);
-                    foreach (ObjectContent[] oce in p1)
+                        vmlists = getDCmachinesproperties(ref service, ref  _sic, vcenterip);
+                    foreach (ObjectContent[] vmlist in vmlists)
                     {
                         try
                         {
-                            foreach (ObjectContent oc in oce)
+                            foreach (ObjectContent oc in vmlist)
                             {
                                 try
                                 {
-                                    ManagedObjectReference o = oc.obj;
-                                    VirtualMachineConfigInfo vmc = (VirtualMachineConfigInfo)GetDynamicProperty(ref service, ref _sic, o, "config");
+                                    ManagedObjectReference vmmor = oc.obj;
+                                    VirtualMachineConfigInfo vmc = (VirtualMachineConfigInfo)GetDynamicProperty(ref service, ref _sic, vmmor, "config");
                                     string pathvm = vmc.files.vmPathName;
                                     if (vcenterip != null)
                                         allvm = true;
                                     if (pathvm == vmxpath)
                                     {
-                                        if (!listSnapshot_delete(ref service, ref _sic, o, snapshotname))
+                                        if (!listSnapshot_delete(ref service, ref _sic, vmmor, snapshotname))
                                             error = "Unable to delete the snapshot " + snapshotname;
                                     }
                                 }
@@ -865,7 +858,7 @@ namespace VmwareBackup
                 ArrayList morefs = GetDecendentMoRefs(ref service, ref content, root, type);
                 if (morefs.Count > 0)
                 {
-                    retVal = ((ManagedObjectReference)(((object[])(morefs[0]))[0]));
+                    retVal = (ManagedObjectReference)((object[])morefs[0])[0];
                 }
                 else
                 {
@@ -978,17 +971,17 @@ namespace VmwareBackup
                     {
                         String prop = filter[j][0];
                         String val = filter[j][1];
-                        String done = getProp(ref service, ref content, (ManagedObjectReference)mors[i], prop);
+                        String propval = getProp(ref service, ref content, (ManagedObjectReference)mors[i], prop);
                         if (val != null)
                         {
-                            if (done != null || val != null)
+                            if (propval != null || val != null)
                             {
-                                if (done == null && val != null)
+                                if (propval == null && val != null)
                                 {
                                     passed = false;
                                     j = filter.Length + 1;
                                 }
-                                else if (!done.Equals(val))
+                                else if (!propval.Equals(val))
                                 {
                                     passed = false;
                                     j = filter.Length + 1;
