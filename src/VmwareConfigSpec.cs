@@ -487,17 +487,17 @@ namespace VmwareBackup
                 VirtualDeviceConfigSpec scsiControllerSpec = new VirtualDeviceConfigSpec();
                 scsiControllerSpec.operation = VirtualDeviceConfigSpecOperation.add;
                 scsiControllerSpec.operationSpecified = true;
-                String scsciscuntroller_value = "";
+                String scsicontroller_value = "";
                 // A null scscicontroller throws here. The default "" is accepted.
                 if (scscicontroller.Length > 0)
                 {
-                    scsciscuntroller_value = scscicontroller;
+                    scsicontroller_value = scscicontroller;
                 }
 
                 // The controller type comes from a case-insensitive substring test, with "para"
                 // tested before "sas". An empty string, or any other text, gives the LSI Logic
                 // parallel controller.
-                if (scsciscuntroller_value.ToLower().Contains("para"))
+                if (scsicontroller_value.ToLower().Contains("para"))
                 {
                     writetrace("adding Para scsci controller");
                     ParaVirtualSCSIController scsiController = new ParaVirtualSCSIController();
@@ -507,7 +507,7 @@ namespace VmwareBackup
                     scsiController.sharedBus = VirtualSCSISharing.noSharing;
                     scsiController.key = virtualSCSIcontrollerkey;
                 }
-                else if (scsciscuntroller_value.ToLower().Contains("sas"))
+                else if (scsicontroller_value.ToLower().Contains("sas"))
                 {
                     writetrace("adding sas scsci controller");
                     VirtualLsiLogicSASController scsiController = new VirtualLsiLogicSASController();
@@ -525,7 +525,6 @@ namespace VmwareBackup
                     scsiController.key = virtualSCSIcontrollerkey;
                     scsiController.sharedBus = VirtualSCSISharing.noSharing;
                     scsiControllerSpec.device = scsiController;
-                    String type1 = scsiController.GetType().Name;
                 }
 
                 // For a floppy disk spec for a datastore volume (not on the local host)
@@ -597,30 +596,29 @@ namespace VmwareBackup
                     writetrace("Adding Disk  for vm " + vmName);
                     long diskkbytes = 1024;
                     String vmdk_newpath = vmdk[d];
-                    String[] tt = vmdk[d].Split(Convert.ToChar(06));
-                    if (tt.Length > 1)
+                    String[] vmdkparts = vmdk[d].Split('\u0006');
+                    if (vmdkparts.Length > 1)
                     {
                         writetrace("Adding disk split");
-                        writetrace("Adding disk newpath[0]" + tt[0]);
-                        diskkbytes = Convert.ToInt64(tt[1]);
+                        writetrace("Adding disk newpath[0]" + vmdkparts[0]);
+                        diskkbytes = Convert.ToInt64(vmdkparts[1]);
                         writetrace("Adding disk kbbytes" + diskkbytes.ToString());
-                        vmdk_newpath = tt[0];
+                        vmdk_newpath = vmdkparts[0];
                         writetrace("Adding disk vmdk_newpath" + vmdk_newpath);
                     }
-                    String newvmpath = vmdk_newpath;
                     String newvmdk = "";
                     // Only the part from the last '/' is kept, and it is prefixed with vmName. For
                     // example, "old/old_1.vmdk" with vmName "new" gives "new/old_1.vmdk". A path
                     // with no '/' after its first character is used unchanged.
-                    int i1 = newvmpath.LastIndexOf('/');
+                    int i1 = vmdk_newpath.LastIndexOf('/');
                     if (i1 > 0)
                     {
-                        newvmdk = vmName + newvmpath.Substring(i1);
+                        newvmdk = vmName + vmdk_newpath.Substring(i1);
                         writetrace("Adding newvmdk" + newvmdk);
                     }
                     else
                     {
-                        newvmdk = newvmpath;
+                        newvmdk = vmdk_newpath;
                         writetrace("Adding newvmdk" + newvmdk);
                     }
 
@@ -677,7 +675,6 @@ namespace VmwareBackup
                     VirtualDeviceConnectInfo connectInfo = new VirtualDeviceConnectInfo();
                     connectInfo.connected = true;
                     connectInfo.startConnected = true;
-                    connectInfo.startConnected = true;
                     nic1.addressType = "generated";
                     nic1.backing = nicBacking;
                     nic1.key = 4;
@@ -730,7 +727,6 @@ namespace VmwareBackup
                     VirtualDeviceConnectInfo connectInfo = new VirtualDeviceConnectInfo();
                     connectInfo.connected = true;
                     connectInfo.startConnected = true;
-                    connectInfo.startConnected = true;
                     nic2.addressType = "generated";
                     nic2.backing = nicBacking;
                     nic2.key = 5;
@@ -751,7 +747,6 @@ namespace VmwareBackup
                     ehci.autoConnectDevicesSpecified = true;
                     VirtualDeviceConnectInfo connectInfo = new VirtualDeviceConnectInfo();
                     connectInfo.connected = true;
-                    connectInfo.startConnected = true;
                     connectInfo.startConnected = true;
                     ehci.connectable = connectInfo;
                     ehci.key = 6;
