@@ -114,7 +114,7 @@ namespace VmwareBackup
 								for (int l = 0; l <  computehosts.Length; l++)
 								{
 
-									if(((string)GetDynamicProperty(ref _service,ref _sic,(ManagedObjectReference)computehosts[ l],"name")).Equals(Hostname))
+									if(((string)GetDynamicProperty(ref _service,ref _sic,computehosts[l],"name")).Equals(Hostname))
 									{
 										_computeResource	= (ManagedObjectReference)hosts[k];
 										k=hosts.Count+1;
@@ -174,8 +174,8 @@ namespace VmwareBackup
 					}
 					ManagedObjectReference taskMoRef = _service.CreateVM_Task(vmmorFolder,vmSpec, poolReference,hostReference);
 					string result="";
-					string olddiskpath = WaitForTask(ref _service, ref _sic, taskMoRef,ref result);
-					if (olddiskpath.Equals("sucess"))
+					string taskstatus = WaitForTask(ref _service, ref _sic, taskMoRef,ref result);
+					if (taskstatus.Equals("sucess"))
 					{
 						writetrace("Success in creating VM");
 					}
@@ -195,8 +195,8 @@ namespace VmwareBackup
 							vmSpec.guestId = "otherGuest";
 							ManagedObjectReference taskMoRef1 = _service.CreateVM_Task(vmmorFolder,vmSpec, poolReference,hostReference);
 							string result1="";
-							string olddiskpath1 = WaitForTask(ref _service, ref _sic, taskMoRef1,ref result1);
-							if (olddiskpath1.Equals("sucess"))
+							string taskstatus1 = WaitForTask(ref _service, ref _sic, taskMoRef1,ref result1);
+							if (taskstatus1.Equals("sucess"))
 							{
 								writetrace("Vm successfully created for second time with otherguest");
 								error_create="";
@@ -307,7 +307,7 @@ namespace VmwareBackup
 								for (int l = 0; l <  computehosts.Length; l++)
 								{
 
-									if(((string)GetDynamicProperty(ref _service,ref _sic,(ManagedObjectReference)computehosts[ l],"name")).Equals(Hostname))
+									if(((string)GetDynamicProperty(ref _service,ref _sic,computehosts[l],"name")).Equals(Hostname))
 									{
 										_computeResource	= (ManagedObjectReference)hosts[k];
 										k=hosts.Count+1;
@@ -339,9 +339,9 @@ namespace VmwareBackup
 
 					for (int d = 0; d < configTarget.datastore.Length; d++)
 					{
-						DatastoreSummary datastorecapacity = configTarget.datastore[d].datastore;
+						DatastoreSummary dssummary = configTarget.datastore[d].datastore;
 
-						long freespaceatdatastore=datastorecapacity.freeSpace;
+						long freespaceatdatastore=dssummary.freeSpace;
 
 						writetrace("Datastore name" + datastoreName + " Freespace ::" +
 						           freespaceatdatastore.ToString());
@@ -352,12 +352,11 @@ namespace VmwareBackup
 						if(freespaceatdatastore>=vmdkbytes)
 						{
 							writetrace("Datastore space is available");
-							if (!datastorecapacity.accessible)
+							if (!dssummary.accessible)
 								continue;
-							datastoreName = datastorecapacity.name;
+							datastoreName = dssummary.name;
 							writetrace("Datastore name" + datastoreName);
 							ht.Add(datastoreName,datastoreName);
-							ManagedObjectReference datstoremor=datastorecapacity.datastore;
 							break;
 						}
 						else
@@ -481,7 +480,7 @@ namespace VmwareBackup
 				writetrace("Entered create_vm");
 				long vmdkbytes=0;
 				string guestid="";
-				int memeory_inmb=0;
+				int memory_inmb=0;
 				string scscicontroller="";
 				int numcpu=1;
 				string network_adapter="virtuale1000";
@@ -496,7 +495,7 @@ namespace VmwareBackup
 				bool bvideo3graphicsmemory=false;
 				try {vmdkbytes=(long)arguments["vmdkbytes"];}catch(Exception ex) {vmdkbytes=0;}
 				try {guestid=(string)arguments["guestid"] ?? "";}catch(Exception ex) {guestid="";}
-				try {memeory_inmb=(int)arguments["memeory_inmb"];}catch(Exception ex) {memeory_inmb=0;}
+				try {memory_inmb=(int)arguments["memeory_inmb"];}catch(Exception ex) {memory_inmb=0;}
 				try {scscicontroller=(string)arguments["scscicontroller"] ?? "";}catch(Exception ex) {scscicontroller="";}
 				try {network_adapter=(string)arguments["network_adapter"] ?? "virtuale1000";}catch(Exception ex) {network_adapter="virtuale1000";}
 				try {network_adapter1=(string)arguments["network_adapter1"] ?? "";}catch(Exception ex) {network_adapter1="";}
@@ -518,17 +517,15 @@ namespace VmwareBackup
 				try{
 					Hashtable ht_vmnames=new Hashtable();
 					Hashtable hvmpower=new Hashtable() ;
-					Hashtable hvmdk=new Hashtable();
-					Hashtable hlmdk=new Hashtable();
-					Hashtable temp=new Hashtable();
-					string oldvmdk="";
-					string vmname_temp="";
-					Hashtable datastore_freespace=new Hashtable();
+					Hashtable backupvmdk=new Hashtable();
+					Hashtable existingvmdk=new Hashtable();
+					string serverversion="";
+					string listerror="";
 
 					bool vmfound=false;
 					bool found_ht_vmnames=false;
 					string previousvmpath="";
-					GetVMwaremachines_forvmcreation(ipaddress,username,password,port,ref ht_vmnames,ref hvmpower,ref vmname_temp,ref oldvmdk);
+					GetVMwaremachines_forvmcreation(ipaddress,username,password,port,ref ht_vmnames,ref hvmpower,ref listerror,ref serverversion);
 
 					try{
 						previousvmpath=(string)ht_vmnames[vmname];
@@ -542,7 +539,7 @@ namespace VmwareBackup
 							vmfound=true;
 							found_ht_vmnames=true;
 							string powerdetails=(string)hvmpower[vmname];
-							if(powerdetails.Length>0 && powerdetails.ToLower().ToString()=="poweredon")
+							if(powerdetails.Length>0 && powerdetails.ToLower()=="poweredon")
 							{
 								poweron="poweredon";
 								error_create="Virtual machine  is Poweredon state";
@@ -555,16 +552,16 @@ namespace VmwareBackup
 
 					if(vmfound && previousvmpath.Length>0)
 					{
-						char deploim='\u0006';
-						string[] oldvt;
-						oldvt=previousvmpath.Split(deploim);
-						if(oldvt.Length!=0)
+						char delimiter='\u0006';
+						string[] olddisks;
+						olddisks=previousvmpath.Split(delimiter);
+						if(olddisks.Length!=0)
 						{
 							writetrace("VMDK SPLIT 1");
-							for (int i=0;i<oldvt.Length;i++)
+							for (int i=0;i<olddisks.Length;i++)
 							{
-								writetrace("VMDK SPLIT 1" + oldvt[i]);
-								temp.Add(oldvt[i],oldvt[i]);
+								writetrace("VMDK SPLIT 1" + olddisks[i]);
+								existingvmdk.Add(olddisks[i],olddisks[i]);
 
 							}
 						}
@@ -572,19 +569,19 @@ namespace VmwareBackup
 						{
 							for(int j=0;j<vmdk.Length;j++)
 							{
-								string []vt=vmdk[j].Split('\u0006');
-								if(vt.Length>=1)
+								string []vmdkparts=vmdk[j].Split('\u0006');
+								if(vmdkparts.Length>=1)
 								{
-									writetrace("VMDK SPLIT 2" + vt[0]);
-									hlmdk.Add(vt[0],vt[0]);
+									writetrace("VMDK SPLIT 2" + vmdkparts[0]);
+									backupvmdk.Add(vmdkparts[0],vmdkparts[0]);
 								}
 								else{
 									writetrace("VMDK SPLIT 2 ELSE" + vmdk[j]);
-									hlmdk.Add(vmdk[j],vmdk[j]);
+									backupvmdk.Add(vmdk[j],vmdk[j]);
 								}
 							}
 						}
-						vmfound=find_vmdk(hlmdk,temp);
+						vmfound=find_vmdk(backupvmdk,existingvmdk);
 					}
 					
 					if(vmfound==false) //if vm exists we do not need to get the datastore
@@ -593,7 +590,7 @@ namespace VmwareBackup
 						Hashtable ht_datastore=get_datastorename(ipaddress,username,password,port,vmdkbytes);
 						string availabledatastore="";
 						foreach (var key in ht_datastore.Keys) {
-							availabledatastore =((string)key).ToString();
+							availabledatastore =(string)key;
 						}
 						datastore=availabledatastore;
 						if(availabledatastore=="")
@@ -605,7 +602,7 @@ namespace VmwareBackup
 						if(found_ht_vmnames==false)
 						{
 							create_vmspecific(ipaddress,username,password,port,vmname,availabledatastore,vmdk,ref error_create,vmdkbytes,
-							                  guestid,memeory_inmb,scscicontroller,numcpu,network_adapter,network_adapter1,firmware,videonumdisplay,
+							                  guestid,memory_inmb,scscicontroller,numcpu,network_adapter,network_adapter1,firmware,videonumdisplay,
 							                  videoramsize,videographicsmemory,bvideoramsizespecified,bvideo3dsupport,svideo3drender,bvideo3graphicsmemory);
 							new_vmname=vmname;
 						}
@@ -613,7 +610,7 @@ namespace VmwareBackup
 						{
 							string new_vmname1=vmname + "_" + System.DateTime.Now.Ticks.ToString();
 							create_vmspecific(ipaddress,username,password,port,new_vmname1,availabledatastore,vmdk,ref error_create,vmdkbytes,
-							                  guestid,memeory_inmb,scscicontroller,numcpu,network_adapter,network_adapter1,firmware,videonumdisplay,
+							                  guestid,memory_inmb,scscicontroller,numcpu,network_adapter,network_adapter1,firmware,videonumdisplay,
 							                  videoramsize,videographicsmemory,bvideoramsizespecified,bvideo3dsupport,svideo3drender,bvideo3graphicsmemory);
 							new_vmname=new_vmname1;
 						}
@@ -661,7 +658,6 @@ namespace VmwareBackup
 				}
 				foreach (ObjectContent oc in getvirtualmachinesproperties(ref _service, ref _sic)) {
 					try{
-						ManagedObjectReference mor = _sic.rootFolder;
 						ManagedObjectReference virtualmachine=oc.obj;
 						DynamicProperty[] data=oc.propSet;
 						string machinename="";
@@ -707,7 +703,7 @@ namespace VmwareBackup
                 )";
 				string typeBlob = "add-type -ignorewarnings @\"";
 
-				string nonCAPIpolicy1 = @"
+				string policyClass = @"
                 using System.Net;
                 using System.Security.Cryptography.X509Certificates;
 
@@ -720,7 +716,7 @@ namespace VmwareBackup
                     }
                 }";
 
-				string nonCAPipolicy2 = @"
+				string policyRequest = @"
 
                 [System.Net.ServicePointManager]::CertificatePolicy = new-object IDontCarePolicy
 
@@ -730,10 +726,10 @@ namespace VmwareBackup
 
 
 
-				string continue_notCAP = "\"$URL\")";
-				string continue_notCAP1 = "$ENDPOINT_REQUEST.GetResponse()";
+				string requestUrl = "\"$URL\")";
+				string getResponse = "$ENDPOINT_REQUEST.GetResponse()";
 
-				string continue_notCAP2 = @"
+				string returnThumbprint = @"
                 $SSL_THUMBPRINT = $ENDPOINT_REQUEST.ServicePoint.Certificate.GetCertHashString()
 
                 return $SSL_THUMBPRINT -replace '(..(?!$))','$1:'
@@ -753,11 +749,11 @@ namespace VmwareBackup
 					sw.WriteLine(errorActionPreference);
 					sw.WriteLine(warningActionPreference);
 					sw.WriteLine(function_get);
-					sw.WriteLine(typeBlob + nonCAPIpolicy1);
+					sw.WriteLine(typeBlob + policyClass);
 					sw.WriteLine("\"@");
-					sw.WriteLine(nonCAPipolicy2 + continue_notCAP);
-					sw.WriteLine(continue_notCAP1);
-					sw.WriteLine(continue_notCAP2);
+					sw.WriteLine(policyRequest + requestUrl);
+					sw.WriteLine(getResponse);
+					sw.WriteLine(returnThumbprint);
 					sw.WriteLine("$vcurl ='https://" + (Serverip ?? "").Replace("'", "''") + "'");
 					sw.WriteLine("Get-SSLThumbprint $vcurl");
 					sw.Close();
@@ -774,16 +770,16 @@ namespace VmwareBackup
 
 				}
 
-				Pipeline pipeline1 = runspace.CreatePipeline();
+				Pipeline pipeline = runspace.CreatePipeline();
 				Command scriptfile =new Command(filename);
 				scriptfile.Parameters.Add("-Force", "");
 				scriptfile.Parameters.Add("ErrorAction","SilentlyContinue");
-				pipeline1.Commands.Add(scriptfile);
-				pipeline1.Commands.Add(scriptfile);
+				pipeline.Commands.Add(scriptfile);
+				pipeline.Commands.Add(scriptfile);
 
 				try{
-					foreach ( PSObject thumbprints in pipeline1.Invoke()) {
-						str_return=thumbprints.ToString();
+					foreach ( PSObject thumbprint in pipeline.Invoke()) {
+						str_return=thumbprint.ToString();
 						writetrace("Exception in runspace sThumbprint " + str_return);
 					}
 				}catch(Exception ex){
