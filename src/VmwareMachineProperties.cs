@@ -93,11 +93,10 @@ namespace VmwareBackup
                             {
                                 if (prop.name.Equals("name"))
                                 {
-                                    object value1 = prop.val;
                                     // A non-string value makes this cast throw. The catch traces
                                     // it and name_datacenter stays "", which matches only a blank
                                     // dc_name.
-                                    string name = (string)value1;
+                                    string name = (string)prop.val;
                                     name_datacenter = name;
                                     Console.WriteLine("VM name:" + name);
                                 }
@@ -114,7 +113,7 @@ namespace VmwareBackup
                         // The match ignores case and surrounding spaces. It uses continue, not
                         // break, so every datacenter with that name is walked and its hosts all go
                         // into one list.
-                        if (!dc_name.ToLower().ToString().Trim().Equals(name_datacenter.ToLower().ToString().Trim()))
+                        if (!dc_name.ToLower().Trim().Equals(name_datacenter.ToLower().Trim()))
                         { continue; }
                         writetrace("getDCmachineproperties1 name matched:: " + name_datacenter);
                         string[][] typeInfo2 = new string[][] {
@@ -134,22 +133,21 @@ namespace VmwareBackup
                         fs1.objectSet[0].skip = false;
                         fs1.objectSet[0].selectSet = selectionSpecs1;
 
-                        foreach (var datacenter1 in retrievePropertiesEx(ref service, pc,
+                        foreach (var host in retrievePropertiesEx(ref service, pc,
                         new PropertyFilterSpec[] { fs1 }, null))
                         {
                             // Each host has its own try, so a failed machine query for one host is
                             // traced and the remaining hosts are still queried.
                             try
                             {
-                                var properties1 = datacenter1.propSet;
-                                foreach (var prop in properties1)
+                                var host_properties = host.propSet;
+                                foreach (var prop in host_properties)
                                 {
                                     try
                                     {
                                         if (prop.name.Equals("name"))
                                         {
-                                            object value1 = prop.val;
-                                            string name = (string)value1;
+                                            string name = (string)prop.val;
                                         }
                                     }
                                     catch (Exception e)
@@ -157,7 +155,7 @@ namespace VmwareBackup
                                         writetrace("Error in properties getDcmachineproperties::" + e.ToString());
                                     }
                                 }
-                                var datacenter_obj1 = datacenter1.obj;
+                                var host_obj = host.obj;
                                 string[][] typeInfo1 = new string[][] {
 				new string[] {"VirtualMachine", "name"}};
 
@@ -171,7 +169,7 @@ namespace VmwareBackup
                                 fs2.objectSet = new ObjectSpec[] { new ObjectSpec() };
                                 // This starts at the current host's object, so each list entry
                                 // groups the machines reached from that host.
-                                fs2.objectSet[0].obj = datacenter_obj1;
+                                fs2.objectSet[0].obj = host_obj;
                                 fs2.objectSet[0].skip = false;
                                 fs2.objectSet[0].selectSet = selectionSpecs2;
 
