@@ -127,7 +127,7 @@ namespace VmwareBackup
                         string s = "";
                         foreach (uint p in a)
                         {
-                            string t = (string)problem2text_[(uint)p];
+                            string t = (string)problem2text_[p];
                             if (null == t)
                             {
                                 t = "Unknown problem";
@@ -195,7 +195,6 @@ namespace VmwareBackup
 
                 Vim25Api.ServiceContent _sic = _service.RetrieveServiceContent(_svcRef);
 
-                string _version = _sic.about.version;
                 if (!_sic.about.name.ToLower().Contains("esxi"))
                 {
                     error = "Please enter ESXi Username/Password";
@@ -278,7 +277,6 @@ namespace VmwareBackup
                     return;
                 }
 
-                string _version = _sic.about.version;
                 if (!_sic.about.name.ToLower().Contains("esxi"))
                 {
                     error = "Please enter ESXi Username/Password";
@@ -406,22 +404,12 @@ namespace VmwareBackup
                                 vmname = (string)dp.val;
                             }
                         }
-                        string[] strarr_set_vmname = new string[4];
-                        if (configInfo != null)
-                        {
-                            strarr_set_vmname[0] = configInfo.files.vmPathName;
-                            strarr_set_vmname[1] = configInfo.files.snapshotDirectory;
-                            strarr_set_vmname[2] = configInfo.files.suspendDirectory;
-                            strarr_set_vmname[3] = configInfo.files.logDirectory;
-
-                        }
-                        string strset_vmname = configInfo.files.vmPathName;
+                        string vmpathname = configInfo.files.vmPathName;
 
                         Vim25Api.VirtualHardware hwInfo = configInfo.hardware;
 
                         var datastoreMors = new Vim25Api.ManagedObjectReference[0];
-                        Vim25Api.ManagedObjectReference target = mr;
-                        object[] objCont = getProperties(ref _sic, ref service, target, new string[] { "datastore" });
+                        object[] objCont = getProperties(ref _sic, ref service, mr, new string[] { "datastore" });
                         datastoreMors = objCont[0] as Vim25Api.ManagedObjectReference[];
 
                         foreach (var datastoreMor in datastoreMors)
@@ -455,10 +443,10 @@ namespace VmwareBackup
                                         vmdkpath = vmdkpath + "\u0006" + summary;
                                         string backdatastore = "";
                                         Vim25Api.VirtualDiskFlatVer2BackingInfo disk = (Vim25Api.VirtualDiskFlatVer2BackingInfo)backingInfo;
-                                        Vim25Api.ManagedObjectReference thisDsMor = ((Vim25Api.VirtualDeviceFileBackingInfo)disk).datastore;
+                                        Vim25Api.ManagedObjectReference thisDsMor = disk.datastore;
                                         Vim25Api.VirtualMachineConfigInfo datastoreName = (Vim25Api.VirtualMachineConfigInfo)GetDynamicProperty(ref service, ref _sic, thisDsMor, "datastore");
 
-                                        backdatastore = ((Vim25Api.VirtualDeviceFileBackingInfo)disk).datastore.ToString();
+                                        backdatastore = disk.datastore.ToString();
 
                                         if (disk != null)
                                         {
@@ -480,13 +468,13 @@ namespace VmwareBackup
                                                        .Any(t => dcname.Contains(t))))
                         {
                             writetrace("check and added characters");
-                            writetrace("checked for special characters " + dcname + "\u0006" + dcip + "\u0006" + vmname + "\u0006" + strset_vmname + "\u0006" + "\u0008" + vmdkpath);
-                            vmamachines.Add(dcname + "\u0006" + dcip + "\u0006" + vmname + "\u0006" + strset_vmname + "\u0006" + "\u0008" + vmdkpath);
+                            writetrace("checked for special characters " + dcname + "\u0006" + dcip + "\u0006" + vmname + "\u0006" + vmpathname + "\u0006" + "\u0008" + vmdkpath);
+                            vmamachines.Add(dcname + "\u0006" + dcip + "\u0006" + vmname + "\u0006" + vmpathname + "\u0006" + "\u0008" + vmdkpath);
 
                         }
                         else
                         {
-                            writetrace("checked for special characters " + dcname + "\u0006" + dcip + "\u0006" + vmname + "\u0006" + strset_vmname + "\u0006" + "\u0008" + vmdkpath);
+                            writetrace("checked for special characters " + dcname + "\u0006" + dcip + "\u0006" + vmname + "\u0006" + vmpathname + "\u0006" + "\u0008" + vmdkpath);
 
                         }
                     }
@@ -557,7 +545,6 @@ namespace VmwareBackup
                 }
                 catch (Exception ex)
                 {
-                    ex.ToString();
                     error = ex.Message;
                     return;
                 }
@@ -569,7 +556,7 @@ namespace VmwareBackup
                 {
                     new string[] { "Datacenter", "name" },
                 };
-                Vim25Api.ManagedObjectReference _colspec = _sic.propertyCollector;
+                Vim25Api.ManagedObjectReference _collector = _sic.propertyCollector;
                 Vim25Api.SelectionSpec[] _specSet;
                 _specSet = null;
 
@@ -587,7 +574,7 @@ namespace VmwareBackup
                 _spec.objectSet[0].selectSet = _specSet;
 
                 
-                foreach (Vim25Api.ObjectContent dc in retrievePropertiesEx(ref _service, _colspec, new Vim25Api.PropertyFilterSpec[] { _spec }, null))
+                foreach (Vim25Api.ObjectContent dc in retrievePropertiesEx(ref _service, _collector, new Vim25Api.PropertyFilterSpec[] { _spec }, null))
                 {
                     try
                     {
@@ -601,9 +588,9 @@ namespace VmwareBackup
                             {
                                 if ((propDataCenter.name).Equals("name"))
                                 {
-                                    string vm_name = (String)propDataCenter.val;
-                                    dcname = vm_name;
-                                    Console.WriteLine("VM name:" + vm_name);
+                                    string dc_name = (String)propDataCenter.val;
+                                    dcname = dc_name;
+                                    Console.WriteLine("VM name:" + dc_name);
                                 }
                             }
                             catch (System.Exception ex)
@@ -638,21 +625,21 @@ namespace VmwareBackup
                         _spec1.objectSet[0].selectSet = _specSet1;
                         
 
-                        foreach (Vim25Api.ObjectContent dc1 in retrievePropertiesEx(ref _service, _colspec, new Vim25Api.PropertyFilterSpec[] { _spec1 }, null))
+                        foreach (Vim25Api.ObjectContent host in retrievePropertiesEx(ref _service, _collector, new Vim25Api.PropertyFilterSpec[] { _spec1 }, null))
                         {
                             try
                             {
                                  
 
-                                var datacenterMor1 = dc1.obj;
-                                var dc1dp = dc1.propSet;
-                                foreach (var propDataCenter in dc1dp)
+                                var hostMor = host.obj;
+                                var hostprops = host.propSet;
+                                foreach (var propHost in hostprops)
                                 {
-                                    if ((propDataCenter.name).Equals("name"))
+                                    if ((propHost.name).Equals("name"))
                                     {
-                                        string vm_name = (String)propDataCenter.val;
-                                        dcip = vm_name;
-                                        Console.WriteLine("VM name:" + vm_name);
+                                        string host_name = (String)propHost.val;
+                                        dcip = host_name;
+                                        Console.WriteLine("VM name:" + host_name);
                                     }
                                 }
 
@@ -670,12 +657,12 @@ namespace VmwareBackup
 
                                 _spec.propSet = _property_set;
                                 _spec.objectSet = new Vim25Api.ObjectSpec[] { new Vim25Api.ObjectSpec() };
-                                _spec.objectSet[0].obj = datacenterMor1;
+                                _spec.objectSet[0].obj = hostMor;
                                 _spec.objectSet[0].skip = false;
                                 _spec.objectSet[0].selectSet = _specSet;
 
 
-                                Vim25Api.ObjectContent[] vmContents = retrievePropertiesEx(ref _service, _colspec, new Vim25Api.PropertyFilterSpec[] { _spec }, null);
+                                Vim25Api.ObjectContent[] vmContents = retrievePropertiesEx(ref _service, _collector, new Vim25Api.PropertyFilterSpec[] { _spec }, null);
                                 getvmfromdatacentre(dcname, dcip, ref _service, ref _sic, vmContents, ref virtualmachine);
                             }
                             catch (System.Exception ex)
