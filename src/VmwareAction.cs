@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using System.Collections;
-using System.Collections.Specialized;
 using System.Windows.Forms;
 using System.IO;
 using Vim25Api;
@@ -417,8 +416,7 @@ namespace VmwareBackup
                 pfSpec.propSet = new PropertySpec[] { pSpec };
                 pfSpec.objectSet = new ObjectSpec[] { oSpec };
 
-                ObjectContent[] ocary = new ObjectContent[20];
-                ocary = retrievePropertiesEx(ref service, _sic.propertyCollector, new PropertyFilterSpec[] { pfSpec }, null);
+                ObjectContent[] ocary = retrievePropertiesEx(ref service, _sic.propertyCollector, new PropertyFilterSpec[] { pfSpec }, null);
 
                 // The result has one slot per requested name, in request order. For example,
                 // {"name","config"} puts the name value in slot 0. Slots the server did not return
@@ -565,17 +563,14 @@ namespace VmwareBackup
             try
             {
                 writetrace("Entered GetVirtualMachines_forcreate ");
-                 NameValueCollection headerContent = new NameValueCollection();
-
-                ManagedObjectReference rootFolder = new ManagedObjectReference();
-                rootFolder = _sicobj.rootFolder;
+                ManagedObjectReference rootFolder = _sicobj.rootFolder;
                 string[][] typeInfo = new string[][]
                    {
                                 new string[] { "VirtualMachine","name","runtime.powerState" },
                      };
                 ManagedObjectReference collector = _sicobj.propertyCollector;
-                SelectionSpec[] result = null;
-                result = buildFullTraversal();
+                SelectionSpec[] selectionSpecs = null;
+                selectionSpecs = buildFullTraversal();
                 PropertySpec[] propspecary = BuildPropertySpecArray(typeInfo);
 
                 PropertyFilterSpec spec = new PropertyFilterSpec();
@@ -584,7 +579,7 @@ namespace VmwareBackup
                 spec.objectSet[0] = new ObjectSpec();
                 spec.objectSet[0].obj = rootFolder;
                 spec.objectSet[0].skip = false;
-                spec.objectSet[0].selectSet = result;
+                spec.objectSet[0].selectSet = selectionSpecs;
 
                 ObjectContent[] ocary = retrievePropertiesEx(ref _serviceobj, collector,
                    new PropertyFilterSpec[] { spec }, null);
@@ -596,9 +591,7 @@ namespace VmwareBackup
                         ManagedObjectReference mr = oc.obj;
 
                         // config is fetched in a separate round trip for each VM.
-                        VirtualMachineConfigInfo vminfo = (VirtualMachineConfigInfo)(GetDynamicProperty(ref _serviceobj, ref _sicobj, mr, "config"));
-                        string gueestid = vminfo.guestId;
-                        string guestfullname = vminfo.guestFullName;
+                        VirtualMachineConfigInfo vminfo = (VirtualMachineConfigInfo)GetDynamicProperty(ref _serviceobj, ref _sicobj, mr, "config");
                         String VMXFilePath = vminfo.files.vmPathName;
 
                         foreach (DynamicProperty dp in oc.propSet)
@@ -608,15 +601,6 @@ namespace VmwareBackup
                                 vmname = (String)dp.val;
                             }
                         }
-                        string[] files = new string[4];
-                        if (vminfo != null)
-                        {
-                            files[0] = vminfo.files.vmPathName;
-                            files[1] = vminfo.files.snapshotDirectory;
-                            files[2] = vminfo.files.suspendDirectory;
-                            files[3] = vminfo.files.logDirectory;
-                        }
-                        VMXFilePath = vminfo.files.vmPathName;
 
                         VirtualDevice[] devices = vminfo.hardware.device;
                       
@@ -651,7 +635,7 @@ namespace VmwareBackup
                                                 pbak = pbak.parent;
                                                 if (pbak != null)
                                                 {
-                                                    filename = filename + "\x0006" + ((VirtualDeviceFileBackingInfo)(pbak)).fileName;
+                                                    filename = filename + "\x0006" + pbak.fileName;
                                                 }
                                             } while (pbak != null);
                                         }
@@ -690,17 +674,14 @@ namespace VmwareBackup
             try
             {
                 writetrace("Entered GetVirtualMachines_forvmcreation");
-                 NameValueCollection headerContent = new NameValueCollection();
-
-                ManagedObjectReference rootFolder = new ManagedObjectReference();
-                rootFolder = _sicobj.rootFolder;
+                ManagedObjectReference rootFolder = _sicobj.rootFolder;
                 string[][] typeInfo = new string[][]
                    {
                                 new string[] { "VirtualMachine","name","runtime.powerState" },
                      };
                 ManagedObjectReference collector = _sicobj.propertyCollector;
-                SelectionSpec[] result = null;
-                result = buildFullTraversal();
+                SelectionSpec[] selectionSpecs = null;
+                selectionSpecs = buildFullTraversal();
                 PropertySpec[] propspecary = BuildPropertySpecArray(typeInfo);
 
                 PropertyFilterSpec spec = new PropertyFilterSpec();
@@ -709,7 +690,7 @@ namespace VmwareBackup
                 spec.objectSet[0] = new ObjectSpec();
                 spec.objectSet[0].obj = rootFolder;
                 spec.objectSet[0].skip = false;
-                spec.objectSet[0].selectSet = result;
+                spec.objectSet[0].selectSet = selectionSpecs;
 
                 ObjectContent[] ocary = retrievePropertiesEx(ref _serviceobj, collector,
                    new PropertyFilterSpec[] { spec }, null);
@@ -723,7 +704,7 @@ namespace VmwareBackup
                         VirtualMachinePowerState powerstate = VirtualMachinePowerState.poweredOff;
                         ManagedObjectReference mr = oc.obj;
 
-                        VirtualMachineConfigInfo vminfo = (VirtualMachineConfigInfo)(GetDynamicProperty(ref _serviceobj, ref _sicobj, mr, "config"));
+                        VirtualMachineConfigInfo vminfo = (VirtualMachineConfigInfo)GetDynamicProperty(ref _serviceobj, ref _sicobj, mr, "config");
 
                         string VMXFilePath = vminfo.files.vmPathName;
 
@@ -738,20 +719,6 @@ namespace VmwareBackup
                                 powerstate = (VirtualMachinePowerState)dp.val;
                             }
                         }
-                        string[] files = new string[4];
-                        if (vminfo != null)
-                        {
-                            files[0] = vminfo.files.vmPathName;
-                            files[1] = vminfo.files.snapshotDirectory;
-                            files[2] = vminfo.files.suspendDirectory;
-                            files[3] = vminfo.files.logDirectory;
-                        }
-                        VirtualMachineFileInfo files0 = vminfo.files;
-
-                        string gueestid = vminfo.guestId;
-                        string guestfullname = vminfo.guestFullName;
-                        VMXFilePath = files0.vmPathName;
-
                         VirtualDevice[] devices = vminfo.hardware.device;
 
                         string path = "";
@@ -776,7 +743,7 @@ namespace VmwareBackup
                                             {
                                                 pbak = pbak.parent;
                                                 if (pbak != null)
-                                                    filename = filename + "\x0006" + ((VirtualDeviceFileBackingInfo)(pbak)).fileName;
+                                                    filename = filename + "\x0006" + pbak.fileName;
                                             } while (pbak != null);
                                         }
                                         path = filename;
@@ -810,18 +777,15 @@ namespace VmwareBackup
             {
 
                 writetrace("Entered in GetVirtualMachines ");
-                 NameValueCollection headerContent = new NameValueCollection();
-
-                ManagedObjectReference rootFolder = new ManagedObjectReference();
-                rootFolder = _sicobj.rootFolder;
+                ManagedObjectReference rootFolder = _sicobj.rootFolder;
                 string[][] typeInfo = new string[][]
                    {
                                 new string[] { "VirtualMachine","name" },
                      };
                 ManagedObjectReference collector = _sicobj.propertyCollector;
-                SelectionSpec[] result = null;
+                SelectionSpec[] selectionSpecs = null;
 
-                result = buildFullTraversal();
+                selectionSpecs = buildFullTraversal();
                 PropertySpec[] propspecary = BuildPropertySpecArray(typeInfo);
 
                 PropertyFilterSpec spec = new PropertyFilterSpec();
@@ -830,7 +794,7 @@ namespace VmwareBackup
                 spec.objectSet[0] = new ObjectSpec();
                 spec.objectSet[0].obj = rootFolder;
                 spec.objectSet[0].skip = false;
-                spec.objectSet[0].selectSet = result;
+                spec.objectSet[0].selectSet = selectionSpecs;
 
                 ObjectContent[] ocary = retrievePropertiesEx(ref _serviceobj, collector,
                    new PropertyFilterSpec[] { spec }, null);
@@ -842,10 +806,8 @@ namespace VmwareBackup
                     {
                         string name = "";
                         ManagedObjectReference mr = oc.obj;
-                        VirtualMachineConfigInfo vminfo = (VirtualMachineConfigInfo)(GetDynamicProperty(ref _serviceobj, ref _sicobj, mr, "config"));
-                        VirtualMachineFileInfo pinfo = vminfo.files;
-                        VirtualMachineBootOptions vbt = new VirtualMachineBootOptions();
-                        string VMXFilePath = pinfo.vmPathName;
+                        VirtualMachineConfigInfo vminfo = (VirtualMachineConfigInfo)GetDynamicProperty(ref _serviceobj, ref _sicobj, mr, "config");
+                        string VMXFilePath = vminfo.files.vmPathName;
 
                         foreach (DynamicProperty dp in oc.propSet)
                         {
@@ -854,15 +816,6 @@ namespace VmwareBackup
                                 name = (String)dp.val;
                             }
                         }
-                        string[] files = new string[4];
-                        if (vminfo != null)
-                        {
-                            files[0] = vminfo.files.vmPathName;
-                            files[1] = vminfo.files.snapshotDirectory;
-                            files[2] = vminfo.files.suspendDirectory;
-                            files[3] = vminfo.files.logDirectory;
-                        }
-                        VMXFilePath = vminfo.files.vmPathName;
                         VirtualDevice[] devices = vminfo.hardware.device;
                         string path = "";
                         string diskinfo = "";
@@ -874,11 +827,6 @@ namespace VmwareBackup
                                 {
                                     VirtualDeviceBackingInfo bak = devices[j].backing;
                                     string strdeviceinfo = devices[j].deviceInfo.label;
-                                    if (strdeviceinfo.ToLower().Contains("network adapter 1"))
-                                    {
-                                        String strnwname = devices[j].GetType().Name.ToString();
-
-                                    }
                                     if (strdeviceinfo.ToLower().Contains("usb controller"))
                                     {
 
@@ -888,16 +836,7 @@ namespace VmwareBackup
                                     }
                                     if (strdeviceinfo.ToLower().Contains("video card"))
                                     {
-                                        String strnwname = devices[j].GetType().Name;
-                                        var vvc = (VirtualMachineVideoCard)devices[j];
-                                        Int32 numdis = vvc.numDisplays;
-                                        var mpr = vvc.videoRamSizeInKB;
-                                        var devicevc = vvc.graphicsMemorySizeInKB;
-                                        var enbedded = vvc.videoRamSizeInKBSpecified;
-                                        bool enable = vvc.enable3DSupport;
-                                        var ruse = vvc.use3dRenderer;
-                                        bool enablewwww = vvc.graphicsMemorySizeInKBSpecified;
-
+                                        var videoCard = (VirtualMachineVideoCard)devices[j];
                                     }
 
                                     string filename = ((VirtualDeviceFileBackingInfo)(bak)).fileName;
@@ -912,7 +851,7 @@ namespace VmwareBackup
                                             {
                                                 pbak = pbak.parent;
                                                 if (pbak != null)
-                                                    filename = filename + "\x0006" + ((VirtualDeviceFileBackingInfo)(pbak)).fileName;
+                                                    filename = filename + "\x0006" + pbak.fileName;
                                             } while (pbak != null);
                                         }
                                         path = filename;
@@ -979,11 +918,11 @@ namespace VmwareBackup
         {
             try
             {
-                StringBuilder mybuilder = new StringBuilder(255);
+                StringBuilder cancelvalue = new StringBuilder(255);
                 // The buffer holds 255 characters, including the terminator, so longer values come
                 // back truncated.
-                GetPrivateProfileString("vmbackup", ("cancel_bkp" + vmname), "", mybuilder, 255, inipath);
-                if (mybuilder.ToString() == "true")
+                GetPrivateProfileString("vmbackup", ("cancel_bkp" + vmname), "", cancelvalue, 255, inipath);
+                if (cancelvalue.ToString() == "true")
                 {
                     chk_cancel = true;
                 }
