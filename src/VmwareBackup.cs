@@ -48,17 +48,16 @@ namespace VmwareBackup
                 }
 
                 bool operation_cancelled = false;
-                string viminstallpath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                string incstatfile = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
                 VimService _service;
 
                 ManagedObjectReference svcRef = new ManagedObjectReference();
                 ServiceContent _sic;
                 string full_backupvmdkpath;
-                string test = "";
 
 
-                full_backupvmdkpath = backupfolder + test;
+                full_backupvmdkpath = backupfolder;
 
 
                 writetrace("Connection started");
@@ -82,8 +81,8 @@ namespace VmwareBackup
 
                 writetrace("Connected");
                 string vimversion = _sic.about.version;
-                string viminstallpath1 = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                viminstallpath1 = viminstallpath1 + @"\bin\vixDiskLib.dll";
+                string vddkdllpath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+                vddkdllpath = vddkdllpath + @"\bin\vixDiskLib.dll";
 
              
                 if (vimversion.Length > 3)
@@ -98,19 +97,19 @@ namespace VmwareBackup
 
                 if (vimversion.Substring(0, 3) == "6.5" || vimversion.Substring(0, 3) == "6.7" || vimversion.Substring(0, 3) == "7.0" || vimversion.Substring(0, 3) =="8.0")
                 {
-                    viminstallpath += @"\bin 6.5\Inc_stat.txt";
-                    viminstallpath1 += @"\bin 6.5\vixDiskLib.dll";
+                    incstatfile += @"\bin 6.5\Inc_stat.txt";
+                    vddkdllpath += @"\bin 6.5\vixDiskLib.dll";
                 }
                 else
                 {
-                    viminstallpath += @"\bin\Inc_stat.txt";
+                    incstatfile += @"\bin\Inc_stat.txt";
                 }
                 
-                if (File.Exists(viminstallpath))
+                if (File.Exists(incstatfile))
                 {
                     try
                     {
-                        File.Delete(viminstallpath);
+                        File.Delete(incstatfile);
                     }
                     catch
                     {
@@ -118,15 +117,15 @@ namespace VmwareBackup
                    
                 }
 
-                if (File.Exists(viminstallpath1))
+                if (File.Exists(vddkdllpath))
                 {
-                    string strFileVersion = FileVersionInfo.GetVersionInfo(viminstallpath1).FileVersion.ToString();
+                    string strFileVersion = FileVersionInfo.GetVersionInfo(vddkdllpath).FileVersion.ToString();
 
                     if (strFileVersion.Length >= 5)
                     {
-                        string sTemp1 = vimversion.Substring(0, 3);
+                        string versionprefix = vimversion.Substring(0, 3);
 
-                        if (sTemp1.Substring(0, 3) == "6.5"|| sTemp1.Substring(0, 3) == "6.7")
+                        if (versionprefix == "6.5"|| versionprefix == "6.7")
                         {
                             if (strFileVersion.Substring(0, 5) != "6.5.0")
                             {
@@ -155,7 +154,7 @@ namespace VmwareBackup
                 {
                     Hashtable htPATH_DSK = new Hashtable();
                     Hashtable htPATH_CID = new Hashtable();
-                    Hashtable htPATH_DEVKEY = new Hashtable();
+                    Hashtable htPATH_DSNAME = new Hashtable();
 
                     bool vcbackup = false;
                     string vmdkarray = "";
@@ -227,7 +226,7 @@ namespace VmwareBackup
                                         }
 
                                         System.IO.Directory.CreateDirectory(thebackupfolder);
-                                        full_backupvmdkpath = thebackupfolder + test;
+                                        full_backupvmdkpath = thebackupfolder;
 
                                         try
                                         {
@@ -312,7 +311,7 @@ namespace VmwareBackup
                                                 writetrace("Failed to reconfigure CBT::" + cbtex.ToString());
                                             }
                                         }
-                                        string vmmormembers = vm.Value;
+                                        string vmmoref = vm.Value;
 
                                         string snapshotname = "ID_" + System.DateTime.Now.Ticks.ToString();
                                         ManagedObjectReference snapshotTask = null;
@@ -324,8 +323,8 @@ namespace VmwareBackup
                                            false,
                                            false
                                            );
-                                            string resu = WaitForTask(ref _service, ref _sic, snapshotTask, ref error);
-                                            if (resu.ToLower().Equals("sucess"))
+                                            string snapshotresult = WaitForTask(ref _service, ref _sic, snapshotTask, ref error);
+                                            if (snapshotresult.ToLower().Equals("sucess"))
                                             {
                                                 writetrace("Successful creation of Snapshot ");
 
@@ -415,30 +414,30 @@ namespace VmwareBackup
                                                         writetrace("scsicontroller value " + scsivalue);
                                                     }
                                                 }
-                                                catch (Exception scsicontroller)
+                                                catch (Exception scsierror)
                                                 {
-                                                    writetrace("scsicontroller Error" + scsicontroller.ToString());
+                                                    writetrace("scsicontroller Error" + scsierror.ToString());
                                                 }
 
 
 
 
-                                                String networkadapter_ = vd[i].deviceInfo.label;
+                                                String devicelabel = vd[i].deviceInfo.label;
 
-                                                if (networkadapter_.ToLower().Contains("network adapter 1"))
+                                                if (devicelabel.ToLower().Contains("network adapter 1"))
                                                 {
 
-                                                    networkadapter = vd[i].GetType().Name.ToString();
+                                                    networkadapter = vd[i].GetType().Name;
 
 
                                                     writetrace("network adapter 1 " + networkadapter);
 
                                                 }
 
-                                                if (networkadapter_.ToLower().Contains("network adapter 2"))
+                                                if (devicelabel.ToLower().Contains("network adapter 2"))
                                                 {
 
-                                                    networkadapter1 = vd[i].GetType().Name.ToString();
+                                                    networkadapter1 = vd[i].GetType().Name;
 
 
                                                     writetrace("network adapter 2 " + networkadapter1);
@@ -447,7 +446,7 @@ namespace VmwareBackup
 
                                                 if (vd[i].deviceInfo.label.ToLower().Contains("video card"))
                                                 {
-                                                    VirtualMachineVideoCard videocard = (VirtualMachineVideoCard)((VirtualDevice)vd[i]);
+                                                    VirtualMachineVideoCard videocard = (VirtualMachineVideoCard)vd[i];
 
                                                     numDisplays1 = videocard.numDisplays;
 
@@ -467,7 +466,7 @@ namespace VmwareBackup
                                                     VirtualDiskFlatVer2BackingInfo fileBacking = backing as VirtualDiskFlatVer2BackingInfo;
 
                                                     object[] props = getProperties(ref _sic, ref _service, vm, new string[] { "datastore" });
-                                                    string dsname1 = "";
+                                                    string dsname = "";
                                                     foreach (ManagedObjectReference d in props[0] as ManagedObjectReference[])
                                                     {
                                                         ObjectContent[] results = GetObjectProperties(ref _service, ref _sic, _sic.propertyCollector, d, new String[]
@@ -476,9 +475,8 @@ namespace VmwareBackup
                                                          });
                                                         DatastoreSummary summary = results[0].propSet[0].val as DatastoreSummary;
                                                         if (fn.StartsWith("[" + summary.name + "]"))
-                                                            dsname1 = summary.name;
+                                                            dsname = summary.name;
                                                     }
-                                                    string dsname = dsname1;
 
 
                                                     changeId = fileBacking == null ? null : fileBacking.changeId;
@@ -500,25 +498,21 @@ namespace VmwareBackup
                                                     int cpos = fn.LastIndexOf('/');
                                                     if (cpos > 0)
                                                         fn1 = fn.Substring(cpos + 1);
-                                                    // IDE adaptor
-                                                    String ideAdaptorKey = vd[i].deviceInfo.summary;
-                                                    writetrace("fn= " + fn + "size" + ideAdaptorKey);
-                                                    // Item1
-                                                    String itemKey1 = fn1;
-                                                    writetrace("fn= " + itemKey1 + "size" + ideAdaptorKey);
-                                                    // Item2
-                                                    htPATH_DSK.Add(itemKey1, ideAdaptorKey);
+                                                    String disksummary = vd[i].deviceInfo.summary;
+                                                    writetrace("fn= " + fn + "size" + disksummary);
+                                                    writetrace("fn= " + fn1 + "size" + disksummary);
+                                                    htPATH_DSK.Add(fn1, disksummary);
                                                     int deviceKey = vd[i].key;
                                                     if (changeId != null)
                                                     {
                                                         htPATH_CID.Add(fn, changeId + "\u0006" + deviceKey.ToString());
                                                         writetrace("change id fn " + fn + "####" + changeId);
-                                                        htPATH_DEVKEY.Add(fn, dsname);
+                                                        htPATH_DSNAME.Add(fn, dsname);
                                                     }
                                                     else
                                                     {
                                                         htPATH_CID.Add(fn, "");
-                                                        htPATH_DEVKEY.Add(fn, dsname);
+                                                        htPATH_DSNAME.Add(fn, dsname);
                                                     }
                                                 }
                                             }
@@ -527,17 +521,17 @@ namespace VmwareBackup
                                             }
                                         }
 
-                                        string executionResult = "";
-                                        string fullbkp_str = "";
-                                        string inc_flags = "";
+                                        string full_inc = "";
+                                        string backupcount_str = "";
+                                        string recordedchangeid = "";
 
-                                        getFull_IncStatus(vmname, thebackupfolder + @"backup.ini", vmname, ref executionResult, ref fullbkp_str, htPATH_CID, thebackupfolder, ref inc_flags, null);
+                                        getFull_IncStatus(vmname, thebackupfolder + @"backup.ini", vmname, ref full_inc, ref backupcount_str, htPATH_CID, thebackupfolder, ref recordedchangeid, null);
 
 
 
                                         string bridgeengg = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
-                                        bool cbt = ((VirtualMachineConfigInfo)vmconfig_).changeTrackingEnabled;
+                                        bool cbt = vmconfig_.changeTrackingEnabled;
                                         if (cbt == false)
                                         {
                                             writetrace("CBT Technology:: FALSE ");
@@ -547,11 +541,11 @@ namespace VmwareBackup
                                             writetrace("CBT Technology:: TRUE ");
                                         }
 
-                                        if (File.Exists(viminstallpath))
+                                        if (File.Exists(incstatfile))
                                         {
                                             try
                                             {
-                                                File.Delete(viminstallpath);
+                                                File.Delete(incstatfile);
                                             }
                                             catch (Exception)
                                             {
@@ -559,7 +553,7 @@ namespace VmwareBackup
                                         }
 
 
-                                        if (executionResult == "FULLBACKUP" || changeId == "" || !cbt)
+                                        if (full_inc == "FULLBACKUP" || changeId == "" || !cbt)
                                         {
                                             writetrace("FULLBackup operation Selected");
                                             WritePrivateProfileString(vmname, "Backup", "", (thebackupfolder + "backup.ini"));
@@ -582,17 +576,17 @@ namespace VmwareBackup
                                                 string dsname = "";
                                                 try
                                                 {
-                                                    dsname = (string)htPATH_DEVKEY[fn];
+                                                    dsname = (string)htPATH_DSNAME[fn];
                                                     writetrace("datastore name " + dsname);
                                                 }
                                                 catch (Exception)
                                                 {
 
                                                 }
-                                                string deviceKey = "";
+                                                string changerecord = "";
                                                 try
                                                 {
-                                                    deviceKey = di.Value.ToString();
+                                                    changerecord = di.Value.ToString();
                                                 }
                                                 catch (Exception)
                                                 {
@@ -620,10 +614,10 @@ namespace VmwareBackup
                                                     writetrace(thumbprint + ":" + ipaddress);
                                                     thumbprint = getThumbprint(ipaddress);
                                                     writetrace(thumbprint + ":" + ipaddress + thumbprint);
-                                                    executespecialflags = " -thumb \"" + thumbprint + "\" -vm moref=" + vmmormembers;
+                                                    executespecialflags = " -thumb \"" + thumbprint + "\" -vm moref=" + vmmoref;
                                                 }
                                                 string cmd_full1 = "";
-                                                String is_64_32_2 = "";
+                                                String tracecmdline = "";
 
                                                 if (vimversion.Substring(0, 3) != "6.5" && vimversion.Substring(0, 3) != "6.7" && vimversion.Substring(0, 3) != "7.0" && vimversion.Substring(0, 3) != "8.0")
                                                 {
@@ -642,7 +636,7 @@ namespace VmwareBackup
                                                         cmd_full1 = "-info -host \"" + ipaddress + "\" -user \"" + username + "\" -password \"******\" -backup \"" + full_backupvmdkpath + "\" \"" + vmdkpath + "\"";
                                                     }
 
-                                                    is_64_32_2 = "-info -host \"" + ipaddress + "\" -user \"" + username + "\" -password \"*****\" -backup \"" + full_backupvmdkpath + "\" \"" + vmdkpath + "\"";
+                                                    tracecmdline = "-info -host \"" + ipaddress + "\" -user \"" + username + "\" -password \"*****\" -backup \"" + full_backupvmdkpath + "\" \"" + vmdkpath + "\"";
                                                 }
                                                 else
                                                 {
@@ -652,11 +646,11 @@ namespace VmwareBackup
 
                                                     cmd_full1 = "-info -host \"" + ipaddress + "\" -user \"" + username + "\" -password \"******\" -initex \"" + configfolder + "\"" + executespecialflags + " -backup \"" + full_backupvmdkpath + "\" \"" + vmdkpath + "\"";
 
-                                                    is_64_32_2 = "-info -host \"" + ipaddress + "\" -user \"" + username + "\" -password \"*******\" -initex \"" + configfolder + "\"" + executespecialflags + " -backup \"" + full_backupvmdkpath + "\" \"" + vmdkpath + "\"";
+                                                    tracecmdline = "-info -host \"" + ipaddress + "\" -user \"" + username + "\" -password \"*******\" -initex \"" + configfolder + "\"" + executespecialflags + " -backup \"" + full_backupvmdkpath + "\" \"" + vmdkpath + "\"";
                                                 }
 
 
-                                                writetrace("commandline operation for backup:: " + is_64_32_2);
+                                                writetrace("commandline operation for backup:: " + tracecmdline);
 
                                                 vmdkarray = vmdkarray + "\u0006" + vmdkpath;
 
@@ -665,12 +659,12 @@ namespace VmwareBackup
                                                 if (vimversion.Substring(0, 3) != "6.5" && vimversion.Substring(0, 3) != "6.7" && vimversion.Substring(0, 3) != "7.0" && vimversion.Substring(0, 3) != "8.0")
                                                 {
                                                     writetrace("Executing version vmdisk.exe");
-                                                    StreamWriter someFile1 = new StreamWriter((bridgeengg + @"\bin\psd.txt"), false);
-                                                    if (null != someFile1)
+                                                    StreamWriter passwordfile = new StreamWriter((bridgeengg + @"\bin\psd.txt"), false);
+                                                    if (null != passwordfile)
                                                     {
-                                                        someFile1.Write(password);
+                                                        passwordfile.Write(password);
 
-                                                        someFile1.Close();
+                                                        passwordfile.Close();
                                                     }
                                                     startInfo_ = new ProcessStartInfo(bridgeengg + @"\bin\vmdisk.exe"
                                                         , cmd_full1);
@@ -678,12 +672,12 @@ namespace VmwareBackup
                                                 else
                                                 {
                                                     writetrace("Executing version 6.5vmdisk6.5.exe");
-                                                    StreamWriter someFile1 = new StreamWriter((bridgeengg + @"\bin 6.5\psd.txt"), false);
-                                                    if (null != someFile1)
+                                                    StreamWriter passwordfile = new StreamWriter((bridgeengg + @"\bin 6.5\psd.txt"), false);
+                                                    if (null != passwordfile)
                                                     {
-                                                        someFile1.Write(password);
+                                                        passwordfile.Write(password);
 
-                                                        someFile1.Close();
+                                                        passwordfile.Close();
                                                     }
                                                     startInfo_ = new ProcessStartInfo(bridgeengg + @"\bin 6.5\vmdisk6.5.exe"
                                                                         , cmd_full1);
@@ -770,9 +764,9 @@ namespace VmwareBackup
 
 
 
-                                                String fn12 = di.Key.ToString();
-                                                fn12 = fn12.Replace('[', '#');
-                                                fn12 = fn12.Replace(']', '#');
+                                                String diskkey = di.Key.ToString();
+                                                diskkey = diskkey.Replace('[', '#');
+                                                diskkey = diskkey.Replace(']', '#');
                                                 WritePrivateProfileString(vmname, "guestfullname", guestfullname, (thebackupfolder + "backup.ini"));
                                                 WritePrivateProfileString(vmname, "guestid", guestid, (thebackupfolder + "backup.ini"));
                                                 WritePrivateProfileString(vmname, "scsicontroller", scsivalue, (thebackupfolder + "backup.ini"));
@@ -802,18 +796,18 @@ namespace VmwareBackup
 
                                                 bool success = true;
 
-                                                if (File.Exists(viminstallpath))
+                                                if (File.Exists(incstatfile))
                                                 {
-                                                    StreamReader sr = new StreamReader(viminstallpath);
-                                                    string line10 = "";
+                                                    StreamReader sr = new StreamReader(incstatfile);
+                                                    string statusline = "";
                                                     if (null != sr)
                                                     {
-                                                        line10 = sr.ReadLine();
+                                                        statusline = sr.ReadLine();
 
 
                                                         sr.Close();
                                                     }
-                                                    if (line10.Length > 3)
+                                                    if (statusline.Length > 3)
                                                     {
                                                         WritePrivateProfileString(vmname, "BackupStatus", "success", (thebackupfolder + "backup.ini"));
                                                     }
@@ -824,11 +818,11 @@ namespace VmwareBackup
 
                                                     }
 
-                                                    if (File.Exists(viminstallpath))
+                                                    if (File.Exists(incstatfile))
                                                     {
                                                         try
                                                         {
-                                                            File.Delete(viminstallpath);
+                                                            File.Delete(incstatfile);
                                                         }
                                                         catch (Exception)
                                                         {
@@ -843,7 +837,7 @@ namespace VmwareBackup
                                                     WritePrivateProfileString(vmname, "BackupStatus", "failure", (thebackupfolder + "backup.ini"));
                                                 }
                                                 WritePrivateProfileString(vmname, "Backupcount", count.ToString(), (thebackupfolder + "backup.ini"));
-                                                WritePrivateProfileString(vmname, fn12, deviceKey, (thebackupfolder + "backup.ini"));
+                                                WritePrivateProfileString(vmname, diskkey, changerecord, (thebackupfolder + "backup.ini"));
                                                 WritePrivateProfileString(vmname, "Date", DateTime.Now.ToString("yyyy-MM-dd HH':'mm':'ss"), (thebackupfolder + "backup.ini"));
 
 
@@ -867,7 +861,7 @@ namespace VmwareBackup
                                                 string dsname = "";
                                                 try
                                                 {
-                                                    dsname = (string)htPATH_DEVKEY[liveVMFilePath];
+                                                    dsname = (string)htPATH_DSNAME[liveVMFilePath];
                                                     writetrace("datastore name for incremental " + dsname);
                                                 }
                                                 catch (Exception)
@@ -904,11 +898,11 @@ namespace VmwareBackup
                                                 {
                                                     if (changeparts.Length > 1)
                                                     {
-                                                        int querydevicekey = Convert.ToInt32(changeparts[1].ToString());
+                                                        int querydevicekey = Convert.ToInt32(changeparts[1]);
                                                         try
                                                         {
                                                             writetrace("Incremental operation started");
-                                                            diskChange = _service.QueryChangedDiskAreas(snapshotVm, snap, querydevicekey, 0L, changeparts[0].ToString());
+                                                            diskChange = _service.QueryChangedDiskAreas(snapshotVm, snap, querydevicekey, 0L, changeparts[0]);
                                                         }
                                                         catch (Exception)
                                                         {
@@ -1009,7 +1003,7 @@ namespace VmwareBackup
                                                                 writetrace(thumbprint + ":" + ipaddress);
                                                                 thumbprint = getThumbprint(ipaddress);
                                                                 writetrace(thumbprint + ":" + ipaddress + thumbprint);
-                                                                executespecialflags = " -thumb \"" + thumbprint + "\" -vm moref=" + vmmormembers;
+                                                                executespecialflags = " -thumb \"" + thumbprint + "\" -vm moref=" + vmmoref;
                                                                 cmd_full1 = "-info -host \"" + ipaddress + "\" -user \"" + username + "\" -password \"******\"" + executespecialflags + " -backup \"" + full_backupvmdkpath + "\" -incremental \"" + changefile + "\" \"" + vmdkpath + "\"";
                                                                 cmd_full = "-info -host \"" + ipaddress + "\" -user \"" + username + "\" -password \"******\"" + executespecialflags + " -backup \"" + full_backupvmdkpath + "\" -incremental \"" + changefile + "\" \"" + vmdkpath + "\"";
                                                             }
@@ -1024,11 +1018,11 @@ namespace VmwareBackup
                                                             if (vimversion.Substring(0, 3) != "6.5" && vimversion.Substring(0, 3) != "6.7" && vimversion.Substring(0, 3) != "7.0" && vimversion.Substring(0, 3) != "8.0")
                                                             {
                                                                 writetrace("Executing vmdisk.exe");
-                                                                StreamWriter someFile1 = new StreamWriter((bridgeengg + @"\bin\psd.txt"), false);
-                                                                if (null != someFile1)
+                                                                StreamWriter passwordfile = new StreamWriter((bridgeengg + @"\bin\psd.txt"), false);
+                                                                if (null != passwordfile)
                                                                 {
-                                                                    someFile1.Write(password);
-                                                                    someFile1.Close();
+                                                                    passwordfile.Write(password);
+                                                                    passwordfile.Close();
                                                                 }
                                                                 startInfo = new ProcessStartInfo(bridgeengg + @"\bin\vmdisk.exe"
                                                                                                                    , cmd_full1);
@@ -1036,11 +1030,11 @@ namespace VmwareBackup
                                                             else
                                                             {
                                                                 writetrace("Executing vmdisk6.5.exe cmdline:: " + cmd_full1);
-                                                                StreamWriter someFile1 = new StreamWriter((bridgeengg + @"\bin 6.5\psd.txt"), false);
-                                                                if (null != someFile1)
+                                                                StreamWriter passwordfile = new StreamWriter((bridgeengg + @"\bin 6.5\psd.txt"), false);
+                                                                if (null != passwordfile)
                                                                 {
-                                                                    someFile1.Write(password);
-                                                                    someFile1.Close();
+                                                                    passwordfile.Write(password);
+                                                                    passwordfile.Close();
                                                                 }
                                                                 startInfo = new ProcessStartInfo(bridgeengg + @"\bin 6.5\vmdisk6.5.exe"
                                                                                                                    , cmd_full1);
@@ -1128,13 +1122,13 @@ namespace VmwareBackup
                                                             if (File.Exists(incstatpath))
                                                             {
                                                                 StreamReader sr = new StreamReader(incstatpath);
-                                                                string line10 = "";
+                                                                string statusline = "";
                                                                 if (null != sr)
                                                                 {
-                                                                    line10 = sr.ReadLine();
+                                                                    statusline = sr.ReadLine();
                                                                     sr.Close();
                                                                 }
-                                                                if (line10.Length > 3)
+                                                                if (statusline.Length > 3)
                                                                 {
                                                                     writetrace("Incremental changes for 6.5/6.7/7.0/8.0 succeed");
                                                                     WritePrivateProfileString(vmname, diskkey, cid, (thebackupfolder + "backup.ini"));
@@ -1171,17 +1165,17 @@ namespace VmwareBackup
                                                         }
                                                         else
                                                         {
-                                                            writetrace("Incremental changes path " + viminstallpath);
-                                                            if (File.Exists(viminstallpath))
+                                                            writetrace("Incremental changes path " + incstatfile);
+                                                            if (File.Exists(incstatfile))
                                                             {
-                                                                StreamReader sr = new StreamReader(viminstallpath);
-                                                                string line10 = "";
+                                                                StreamReader sr = new StreamReader(incstatfile);
+                                                                string statusline = "";
                                                                 if (null != sr)
                                                                 {
-                                                                    line10 = sr.ReadLine();
+                                                                    statusline = sr.ReadLine();
                                                                     sr.Close();
                                                                 }
-                                                                if (line10.Length > 3)
+                                                                if (statusline.Length > 3)
                                                                 {
                                                                     writetrace("Incremental changes for 6.0,5.5 succeed");
                                                                     WritePrivateProfileString(vmname, diskkey, cid, (thebackupfolder + "backup.ini"));
@@ -1194,12 +1188,12 @@ namespace VmwareBackup
                                                                     WritePrivateProfileString(vmname, "BackupStatus", "failure", (thebackupfolder + "backup.ini"));
                                                                 }
 
-                                                                if (File.Exists(viminstallpath))
+                                                                if (File.Exists(incstatfile))
                                                                 {
                                                                     try
                                                                     {
-                                                                        writetrace("Incremental changes path deleting " + viminstallpath);
-                                                                        File.Delete(viminstallpath);
+                                                                        writetrace("Incremental changes path deleting " + incstatfile);
+                                                                        File.Delete(incstatfile);
                                                                     }
                                                                     catch (Exception)
                                                                     {
@@ -1234,7 +1228,7 @@ namespace VmwareBackup
                                                 }
                                             }
 
-                                            int backupcount = Convert.ToInt32(fullbkp_str);
+                                            int backupcount = Convert.ToInt32(backupcount_str);
                                             backupcount++;
                                             WritePrivateProfileString(vmname, "Backupcount", backupcount.ToString(), (thebackupfolder + "backup.ini"));
                                         }
@@ -1437,9 +1431,9 @@ namespace VmwareBackup
                             error = "vmware machine not found";
                         }
                     }
-                    catch(Exception e11)
+                    catch(Exception ex)
                     {
-                        writetrace("Error in assigning error variable" + e11.ToString());
+                        writetrace("Error in assigning error variable" + ex.ToString());
                     }
                 }
                 catch { }
