@@ -389,17 +389,17 @@ namespace VmwareBackup
                                         string scsivalue = "";
                                         string networkadapter = "";
                                         string networkadapter1 = "";
-                                        string firmware1 = "";
-                                        int numDisplays1 = 0;
-                                        long videoRamSizeInKB1 = 0;
-                                        long graphicsMemorySizeInKB1 = 0;
+                                        string firmware = "";
+                                        int numDisplays = 0;
+                                        long videoRamSizeInKB = 0;
+                                        long graphicsMemorySizeInKB = 0;
                                         bool videoram = false;
                                         bool video3d = false;
 
-                                        string video3drender1 = "";
+                                        string video3drender = "";
                                         bool graphicsMemorySizeInKBSpecified = false;
 
-                                        firmware1 = vmconfig_.firmware;
+                                        firmware = vmconfig_.firmware;
 
 
                                         for (int i = 0; (vd != null) && (i < vd.Length); i++)
@@ -448,13 +448,13 @@ namespace VmwareBackup
                                                 {
                                                     VirtualMachineVideoCard videocard = (VirtualMachineVideoCard)vd[i];
 
-                                                    numDisplays1 = videocard.numDisplays;
+                                                    numDisplays = videocard.numDisplays;
 
-                                                    videoRamSizeInKB1 = videocard.videoRamSizeInKB;
-                                                    graphicsMemorySizeInKB1 = videocard.graphicsMemorySizeInKB;
+                                                    videoRamSizeInKB = videocard.videoRamSizeInKB;
+                                                    graphicsMemorySizeInKB = videocard.graphicsMemorySizeInKB;
                                                     videoram = videocard.videoRamSizeInKBSpecified;
                                                     video3d = videocard.enable3DSupport;
-                                                    video3drender1 = videocard.use3dRenderer;
+                                                    video3drender = videocard.use3dRenderer;
                                                     graphicsMemorySizeInKBSpecified = videocard.graphicsMemorySizeInKBSpecified;
 
                                                 }
@@ -772,13 +772,13 @@ namespace VmwareBackup
                                                 WritePrivateProfileString(vmname, "scsicontroller", scsivalue, (thebackupfolder + "backup.ini"));
                                                 WritePrivateProfileString(vmname, "network_adapter", networkadapter, (thebackupfolder + "backup.ini"));
                                                 WritePrivateProfileString(vmname, "network_adapter1", networkadapter1, (thebackupfolder + "backup.ini"));
-                                                WritePrivateProfileString(vmname, "firmware", firmware1, (thebackupfolder + "backup.ini"));
-                                                WritePrivateProfileString(vmname, "VideonumDisplays", numDisplays1.ToString(), (thebackupfolder + "backup.ini"));
-                                                WritePrivateProfileString(vmname, "videoramsize", videoRamSizeInKB1.ToString(), (thebackupfolder + "backup.ini"));
-                                                WritePrivateProfileString(vmname, "videographicsmemory", graphicsMemorySizeInKB1.ToString(), (thebackupfolder + "backup.ini"));
+                                                WritePrivateProfileString(vmname, "firmware", firmware, (thebackupfolder + "backup.ini"));
+                                                WritePrivateProfileString(vmname, "VideonumDisplays", numDisplays.ToString(), (thebackupfolder + "backup.ini"));
+                                                WritePrivateProfileString(vmname, "videoramsize", videoRamSizeInKB.ToString(), (thebackupfolder + "backup.ini"));
+                                                WritePrivateProfileString(vmname, "videographicsmemory", graphicsMemorySizeInKB.ToString(), (thebackupfolder + "backup.ini"));
                                                 WritePrivateProfileString(vmname, "videoramsizespecified", videoram.ToString(), (thebackupfolder + "backup.ini"));
                                                 WritePrivateProfileString(vmname, "graphicsMemorySizeInKBSpecified", graphicsMemorySizeInKBSpecified.ToString(), (thebackupfolder + "backup.ini"));
-                                                WritePrivateProfileString(vmname, "video3drender", video3drender1.ToString(), (thebackupfolder + "backup.ini"));
+                                                WritePrivateProfileString(vmname, "video3drender", video3drender.ToString(), (thebackupfolder + "backup.ini"));
                                                 WritePrivateProfileString(vmname, "enable3DSupport", video3d.ToString(), (thebackupfolder + "backup.ini"));
                                                 WritePrivateProfileString(vmname, "vmxpath", vmxpath, (thebackupfolder + "backup.ini"));
                                                 WritePrivateProfileString(vmname, "memoryMB", memorysize.ToString(), (thebackupfolder + "backup.ini"));
@@ -968,10 +968,10 @@ namespace VmwareBackup
                                                             }
 
                                                             vmdkpath = liveVMFilePath;
-                                                            string liveVMFilePath1 = liveVMFilePath;
-                                                            int cpos = liveVMFilePath1.LastIndexOf('/');
-                                                            liveVMFilePath1 = liveVMFilePath1.Substring(cpos + 1);
-                                                            full_backupvmdkpath = thebackupfolder + liveVMFilePath1;
+                                                            string vmdkfilename = liveVMFilePath;
+                                                            int cpos = vmdkfilename.LastIndexOf('/');
+                                                            vmdkfilename = vmdkfilename.Substring(cpos + 1);
+                                                            full_backupvmdkpath = thebackupfolder + vmdkfilename;
 
                                                             string cmd_full1 = "";
                                                             string cmd_full = "";

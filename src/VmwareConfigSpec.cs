@@ -384,13 +384,13 @@ namespace VmwareBackup
                 ConfigTarget configTarget = getConfigTargetForHost(ref service, ref sic, computeResMor, hostMor);
                 VirtualDevice[] defaultDevs = getDefaultDevices(ref service, ref sic, computeResMor, hostMor);
                 String vcversion = sic.about.version;
-                String vcversion1 = "";
-                // vcversion1 stays empty for version strings shorter than three characters, which
-                // leaves the audio card out. A null version throws and ends the build in the catch
-                // block.
+                String vcversionprefix = "";
+                // vcversionprefix stays empty for version strings shorter than three characters,
+                // which leaves the audio card out. A null version throws and ends the build in the
+                // catch block.
                 if (vcversion.Length >= 3)
                 {
-                    vcversion1 = vcversion.Substring(0, 3);
+                    vcversionprefix = vcversion.Substring(0, 3);
                 }
                 String networkName = null;
                 // The first accessible network is used. If none is accessible, networkName stays
@@ -830,7 +830,7 @@ namespace VmwareBackup
                 // version are exactly one of these values. For example, "6.7.0" gives "6.7", and
                 // "8.0.2" gives "8.0". Any other prefix, or a version shorter than three
                 // characters, gets no audio card.
-                if (vcversion1 == "6.5" || vcversion1 == "6.7" || vcversion1 == "7.0" || vcversion1 == "8.0")
+                if (vcversionprefix == "6.5" || vcversionprefix == "6.7" || vcversionprefix == "7.0" || vcversionprefix == "8.0")
                 {
                     writetrace("Adding hdaudio card ");
                     datadisklist.Add(audioSpec);
